@@ -127,7 +127,7 @@ internal sealed partial class MainWindow : Window
             // Unchecked entries get spaces so their labels line up with the checked one.
             var menu = new MenuFlyout { Placement = PlacementMode.TopEdgeAlignedLeft };
             foreach (var (order, label) in (IEnumerable<(PlayOrder, string)>)[
-                (PlayOrder.InOrder, "In order"),
+                (PlayOrder.Album, "In order"),
                 (PlayOrder.Shuffle, "Shuffle tracks"),
                 (PlayOrder.ShuffleAlbums, "Shuffle albums (tracks in order)")])
                 menu.Items.Add(Item((order == _settings.Order ? "✓  " : "     ") + label, () => SetOrder(order)));
@@ -442,7 +442,7 @@ internal sealed partial class MainWindow : Window
     {
         // Any order other than InOrder counts as shuffled for the tint. The button's content is
         // rebuilt on every call.
-        var shuffled = _settings.Order != PlayOrder.InOrder;
+        var shuffled = _settings.Order != PlayOrder.Album;
         Tint(_shuffle, shuffled);
         _shuffle.Opacity = shuffled ? 1 : 0.75;
         _shuffle.Content = new StackPanel

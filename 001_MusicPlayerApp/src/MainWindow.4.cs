@@ -65,12 +65,12 @@ internal sealed partial class MainWindow : Window
         var tracks = Tracksof(p);
         var key = ListKey(p);
         var order = _settings.ListOrders.GetValueOrDefault(key);
-        // A Manual order uses the user's saved arrangement when one exists. Without one it falls
-        // back to Newest. The other orders take `_mixSeed`, so a seeded mix gives the same
+        // A Mine order uses the user's saved arrangement when one exists. Without one it falls
+        // back to RecentlyAdded. The other orders take `_mixSeed`, so a seeded mix gives the same
         // sequence as the list on screen while the seed stays the same.
-        return order == ListOrder.Manual && _settings.MyOrders.TryGetValue(key, out var mine)
+        return order == ListOrder.Mine && _settings.MyOrders.TryGetValue(key, out var mine)
             ? ListOrdering.ApplyMine(tracks, mine)
-            : ListOrdering.Apply(tracks, order == ListOrder.Manual ? ListOrder.Newest : order, _mixSeed);
+            : ListOrdering.Apply(tracks, order == ListOrder.Mine ? ListOrder.RecentlyAdded : order, _mixSeed);
     }
 
     /// Writes a list's tracks, in their shown order, into a ZIP the user picks.
@@ -325,7 +325,7 @@ internal sealed partial class MainWindow : Window
         Done(order switch
         {
             PlayOrder.Shuffle => "Shuffling tracks",
-            PlayOrder.Albums => "Shuffling albums (each album in order)",
+            PlayOrder.ShuffleAlbums => "Shuffling albums (each album in order)",
             _ => "Playing in order",
         });
     }
@@ -363,7 +363,7 @@ internal sealed partial class MainWindow : Window
         // An empty list does nothing and shows no message.
         if (tracks.Count == 0) return;
         // In-order play starts at the first track. Any other order passes -1.
-        _player.Play(tracks, start: _settings.Order == PlayOrder.InOrder ? 0 : -1);
+        _player.Play(tracks, start: _settings.Order == PlayOrder.Album ? 0 : -1);
         Say("Playing " + what);
     }
 

@@ -123,18 +123,18 @@ internal sealed partial class MainWindow
     [
         new(0, "Recently added", new SmartRules
         {
-            Rules = [new SmartRule { Field = RuleField.DateAdded, Op = RuleOp.InTheLast, Value = "30" }],
-            Sort = SmartSort.Newest,
+            Rules = [new SmartRule { Field = RuleField.Added, Op = RuleOp.InLastDays, Value = "30" }],
+            Sort = SmartSort.RecentlyAdded,
         }),
         new(0, "Most played", new SmartRules
         {
-            Rules = [new SmartRule { Field = RuleField.PlayCount, Op = RuleOp.GreaterThan, Value = "1" }],
+            Rules = [new SmartRule { Field = RuleField.PlayCount, Op = RuleOp.AtLeast, Value = "2" }],
             Sort = SmartSort.MostPlayed, Limit = 100,
         }),
         new(0, "Never played", new SmartRules
         {
             Rules = [new SmartRule { Field = RuleField.PlayCount, Op = RuleOp.Is, Value = "0" }],
-            Sort = SmartSort.Shuffle, Limit = 200,
+            Sort = SmartSort.Random, Limit = 200,
         }),
     ];
 
@@ -151,7 +151,7 @@ internal sealed partial class MainWindow
         // defaults to the order you put it in.
         _order = _settings.ListOrders.GetValueOrDefault(ListKey(p));
         if (_order == ListOrder.Mine && !_settings.MyOrders.ContainsKey(ListKey(p)))
-            _order = ListOrder.AsInList; // your own order was removed: back to the list's own order
+            _order = ListOrder.AsIs; // your own order was removed: back to the list's own order
         // The Mine branch can index MyOrders directly, since the check above has just made sure
         // the key exists; other orders go through _mixSeed, so a shuffle stays the same on every
         // redraw until a new seed is drawn.
@@ -223,10 +223,10 @@ internal sealed partial class MainWindow
     /// <summary>What the order button's menu shows for the current order.</summary>
     private static string OrderLabel(Playlist p, ListOrder o) => o switch
     {
-        ListOrder.AsInList when p is CustomPlaylist => "Playlist order",
-        ListOrder.AsInList when p is SmartPlaylist => "Rules' order",
-        ListOrder.AsInList when p is SearchResults => "Best match",
-        ListOrder.AsInList => "Album order",
+        ListOrder.AsIs when p is CustomPlaylist => "Playlist order",
+        ListOrder.AsIs when p is SmartPlaylist => "Rules' order",
+        ListOrder.AsIs when p is SearchResults => "Best match",
+        ListOrder.AsIs => "Album order",
         _ => ListOrdering.Label(o),
     };
 
@@ -248,7 +248,7 @@ internal sealed partial class MainWindow
                 continue;
             // The padding of five spaces lines up the unchecked entries with the checked one.
             var label = (o == _order ? "✓  " : "     ") + OrderLabel(p, o)
-                + (o == ListOrder.Shuffle && _order == ListOrder.Shuffle ? " (mix again)" : "");
+                + (o == ListOrder.Mixed && _order == ListOrder.Mixed ? " (mix again)" : "");
             // Each closure gets its own o, because foreach makes a new variable on every pass.
             menu.Items.Add(Item(label, () => SetListOrder(p, o)));
         }
@@ -262,12 +262,12 @@ internal sealed partial class MainWindow
     {
         // A new seed is drawn whenever Shuffle is picked, even when it is already the current
         // order, which is what "mix again" offers.
-        if (o == ListOrder.Shuffle)
+        if (o == ListOrder.Mixed)
             _mixSeed = Random.Shared.Next();
 
         // The list's own order is kept by having no entry at all, and Show reads a missing entry
         // through GetValueOrDefault.
-        if (o == ListOrder.AsInList)
+        if (o == ListOrder.AsIs)
             _settings.ListOrders.Remove(ListKey(p));
         else
             _settings.ListOrders[ListKey(p)] = o;
@@ -313,7 +313,7 @@ internal sealed partial class MainWindow
             _flatDragRow = null;
             // A playlist can only be reordered in its own Playlist order; any other order of a
             // playlist ignores drags.
-            if (!CanMoveTracks || _shown is CustomPlaylist && _order != ListOrder.AsInList)
+            if (!CanMoveTracks || _shown is CustomPlaylist && _order != ListOrder.AsIs)
                 return;
             var point = e.GetCurrentPoint(_tracks);
             // Double-clicks and buttons other than the left one do not start a drag.
@@ -475,7 +475,7 @@ internal sealed partial class MainWindow
 
         // A playlist already keeps its own order: there is no second order
         // there to keep, the numbers above it are how it will be played.
-        if (_shown is CustomPlaylist c && _order == ListOrder.AsInList)
+        if (_shown is CustomPlaylist c && _order == ListOrder.AsIs)
         {
             // Writes the moved sequence into the stored playlist, which becomes its play order.
             _store.SetPlaylistTracks(c.Id, ListOrdering.Move(_shownTracks, t, toIndex));

@@ -152,7 +152,7 @@ sealed partial class MainWindow : Window
 
         // Moving works on positions in _shownTracks, so within a custom playlist it is offered
         // only in the saved order, where those positions match the stored ones.
-        if (rows.Count == 1 && CanMoveTracks && (_shown is not CustomPlaylist || _order == ListOrder.AsSaved))
+        if (rows.Count == 1 && CanMoveTracks && (_shown is not CustomPlaylist || _order == ListOrder.AsIs))
         {
             var track = rows[0].Track;
             // For the first of five tracks (at 0), only Down and To the bottom are added.

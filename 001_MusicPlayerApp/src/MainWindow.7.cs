@@ -166,7 +166,7 @@ internal sealed partial class MainWindow : Window
             _player.SetOrder(PlayOrder.ShuffleAlbums);
             await Task.Delay(300);
             report.Add($"shuffle albums: next is {_player.Upcoming()[0].Track.Title} ({_player.Upcoming()[0].Track.Album})");
-            _player.SetOrder(PlayOrder.Order);
+            _player.SetOrder(PlayOrder.Album);
             await Task.Delay(500);
             Capture(this, Path.Combine(_shotsFolder!, "queue.png"));
         }
@@ -227,14 +227,14 @@ internal sealed partial class MainWindow : Window
                        $"order button '{_orderButton.Content}'");
             // Going back to album order keeps the saved custom order in _settings.MyOrders, which
             // the report checks by the list's key.
-            SetListOrder(ordered, ListOrder.Natural);
+            SetListOrder(ordered, ListOrder.AsIs);
             report.Add($"back to album order: first {_shownTracks[0].Title}; my order kept: {_settings.MyOrders.ContainsKey(ListKey(ordered))}");
-            SetListOrder(ordered, ListOrder.Custom);
+            SetListOrder(ordered, ListOrder.Mine);
             report.Add($"my order again: first {_shownTracks[0].Title}");
             // The saved order is removed before returning to album order, so this run leaves no
             // custom order behind for the list.
             _settings.MyOrders.Remove(ListKey(ordered));
-            SetListOrder(ordered, ListOrder.Natural);
+            SetListOrder(ordered, ListOrder.AsIs);
         }
         // The update check: what the site offers against the build running.
         var latest = await Updates.CheckAsync(_settings, silent: true);
@@ -338,22 +338,22 @@ internal sealed partial class MainWindow : Window
             await Task.Delay(700);
             report.Add($"order by title: first {_visible.FirstOrDefault()?.Title}, albums view shown: {_albums.IsVisible}");
             Capture(this, Path.Combine(_shotsFolder!, "order-title.png"));
-            SetListOrder(playlist, ListOrder.Shuffle);
+            SetListOrder(playlist, ListOrder.Mixed);
             var first = string.Join("|", _visible.Take(5).Select(t => t.Title));
             // Deliberately twice: two mixes should give different orders.
-            SetListOrder(playlist, ListOrder.Shuffle);
+            SetListOrder(playlist, ListOrder.Mixed);
             // Only the first five titles are compared, so two shuffles that happen to start alike
             // would read as equal.
             var second = string.Join("|", _visible.Take(5).Select(t => t.Title));
             report.Add($"mixed twice gives different orders: {first != second}");
-            SetListOrder(playlist, ListOrder.Natural);
+            SetListOrder(playlist, ListOrder.AsIs);
             report.Add($"back to album order: first {_visible.FirstOrDefault()?.Title}");
             // Ordered by tempo, waiting while the tracks without one are measured.
             var sw = System.Diagnostics.Stopwatch.StartNew();
             // Counted before the tempo order is set, so the report says how many tracks still had
             // to be measured.
             var measuring = _shownTracks.Count(t => t.Bpm is null);
-            SetListOrder(playlist, ListOrder.Tempo);
+            SetListOrder(playlist, ListOrder.TempoFlow);
             // Polls every 250 ms for at most 120 rounds, about 30 s, while _tempoListKey is set or
             // any shown track lacks a tempo.
             for (var i = 0; i < 120 && (_tempoListKey != null || _shownTracks.Any(t => t.Bpm is null)); i++)
@@ -364,7 +364,7 @@ internal sealed partial class MainWindow : Window
                 string.Join(" → ", _shownTracks.Take(12).Select(t => t.HasTempo ? $"{t.Bpm:0}" : "none")) +
                 $"; no beat: {_shownTracks.Count(t => t.Bpm == 0)}");
             Capture(this, Path.Combine(_shotsFolder!, "tempo.png"));
-            SetListOrder(playlist, ListOrder.Natural);
+            SetListOrder(playlist, ListOrder.AsIs);
         }
         // Shuffle Upcoming: the queue without the song that is playing
         var queued = _player.Upcoming().Count;

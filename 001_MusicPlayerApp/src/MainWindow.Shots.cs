@@ -114,14 +114,14 @@ partial class MainWindow
             await Task.Delay(700);
             Capture(this, Path.Combine(folder, "03-order.png"));
 
-            SetListOrder(hit.Playlist, ListOrder.DjFlow);
+            SetListOrder(hit.Playlist, ListOrder.TempoFlow);
             // Waits at most 120 × 250 ms, about 30 seconds, while a tempo pass is still pending
             // (_tempoListKey set) or any shown track still has no Bpm.
             for (var k = 0; k < 120 && (_tempoListKey != null || _shownTracks.Any(t => t.Bpm == null)); k++)
                 await Task.Delay(250);
             await Task.Delay(500);
             Capture(this, Path.Combine(folder, "09-tempo.png"));
-            SetListOrder(hit.Playlist, ListOrder.List);  // leave it as it was
+            SetListOrder(hit.Playlist, ListOrder.AsIs);  // leave it as it was
             log.Add("03 order by title, 09 DJ flow");
         }
 
@@ -162,8 +162,8 @@ partial class MainWindow
             Rules =
             [
                 new SmartRule { Field = RuleField.Genre, Op = RuleOp.Is, Value = "pop" },
-                new SmartRule { Field = RuleField.Year, Op = RuleOp.After, Value = "1980" },
-                new SmartRule { Field = RuleField.Year, Op = RuleOp.EarlierThan, Value = "1989" },
+                new SmartRule { Field = RuleField.Year, Op = RuleOp.AtLeast, Value = "1981" },
+                new SmartRule { Field = RuleField.Year, Op = RuleOp.AtMost, Value = "1988" },
             ],
             Sort = SmartSort.Artist,
             Limit = 100,

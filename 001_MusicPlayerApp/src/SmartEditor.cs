@@ -34,7 +34,7 @@ internal sealed partial class SmartEditor : Window
         (RuleField.Album, "Album"), (RuleField.Genre, "Genre"),
         (RuleField.Folder, "Folder"), (RuleField.Year, "Year"),
         (RuleField.Rating, "Rating (stars)"),
-        (RuleField.Plays, "Times played"), (RuleField.Length, "Length (seconds)"),
+        (RuleField.PlayCount, "Times played"), (RuleField.Length, "Length (seconds)"),
         (RuleField.Added, "Date added"), (RuleField.LastPlayed, "Last played"),
     };
 
@@ -44,8 +44,8 @@ internal sealed partial class SmartEditor : Window
     /// </summary>
     private static readonly Dictionary<RuleOp, string> OpLabels = new()
     {
-        [RuleOp.Contains] = "contains", [RuleOp.NotContains] = "doesn't contain",
-        [RuleOp.Equals] = "is", [RuleOp.NotEquals] = "is not",
+        [RuleOp.Contains] = "contains", [RuleOp.DoesNotContain] = "doesn't contain",
+        [RuleOp.Is] = "is", [RuleOp.IsNot] = "is not",
         [RuleOp.AtLeast] = "is at least", [RuleOp.AtMost] = "is at most",
         [RuleOp.InLastDays] = "in the last (days)", [RuleOp.NotInLastDays] = "not in the last (days)",
     };
@@ -56,7 +56,7 @@ internal sealed partial class SmartEditor : Window
     /// </summary>
     private static readonly (SmartSort S, string L)[] Sorts =
     {
-        (SmartSort.Album, "Album order"), (SmartSort.Random, "Random"),
+        (SmartSort.AlbumOrder, "Album order"), (SmartSort.Random, "Random"),
         (SmartSort.MostPlayed, "Most played"), (SmartSort.LeastPlayed, "Least played"),
         (SmartSort.RecentlyAdded, "Recently added"), (SmartSort.RecentlyPlayed, "Recently played"),
         (SmartSort.Title, "Title"), (SmartSort.Artist, "Artist"),

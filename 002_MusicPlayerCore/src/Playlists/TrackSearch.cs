@@ -1,10 +1,9 @@
 /*
- * Names the playlist options: the fields and operators of a rule, the SmartSort choices, and the
- * orders for arranging a list.
+ * Names the playlist options: the fields and operators of a rule and the SmartSort choices.
  */
 namespace MusicPlayer.Core.Playlists;
  
-public enum RuleField { Title, Artist, Album, Genre, Folder, Year, Rating, PlayCount, Seconds, Added, LastPlayed }
+public enum RuleField { Title, Artist, Album, Genre, Folder, Year, Rating, PlayCount, Length, Added, LastPlayed }
 
 public enum RuleOp
 {
@@ -14,9 +13,4 @@ public enum RuleOp
 public enum SmartSort
 {
     AlbumOrder, Random, MostPlayed, LeastPlayed, RecentlyAdded, RecentlyPlayed, Title, Artist
-}
-
-public enum ListOrder
-{
-    AsIs, Artist, Album, Year, Title, RecentlyAdded, MostPlayed, Longest, Mixed, Mine, TempoFlow, TempoRising
 }
