@@ -44,7 +44,7 @@ public sealed class TrackReader : IDisposable
         {
             _decoder = MiniAudioTypes.Contains(ext)
                 ? MiniAudio.CreateDecoder(_stream, ext.TrimStart('.'), Output.Format) ?? throw new System.IO.InvalidDataException($"Can't read {System.IO.Path.GetFileName(path)}")
-                : FFmpeg.TryCreateDecoder(_stream, ref fmt, Output.Format) ?? throw new System.IO.InvalidDataException($"Can't read {System.IO.Path.GetFileName(path)}");
+                : FFmpeg.TryCreateDecoder(_stream, out fmt, Output.Format) ?? throw new System.IO.InvalidDataException($"Can't read {System.IO.Path.GetFileName(path)}");
         }
         catch { _stream.Dispose(); throw; }
         // A reported channel count below one is treated as mono.

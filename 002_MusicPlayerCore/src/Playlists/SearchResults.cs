@@ -15,6 +15,8 @@ namespace MusicPlayer.Core.Playlists;
 /// </summary>
 public sealed class SearchResults : Playlist
 {
+    public SearchResults(string query) : base(0, query) => Query = query;
+
     public string Query { get; }
 
     /// <summary>
