@@ -125,14 +125,14 @@ public static class Merger
                 moving.Add(t);
                 dupes.Add(new PlanGroup($"{t.Display}: better copy replaces the one already there",
                     $"Bring in {t.Path}\nRemove {dup.Path}",
-                    new List<FileOp> { new(OpKind.Trash, dup.Path, null,
+                    new List<FileOp> { new(OpKind.Recycle, dup.Path, null,
                         dup.Id > 0 ? dup.Id : null, t.Id > 0 ? t.Id : null) }));
             }
             else
             {
                 dupes.Add(new PlanGroup($"{t.Display}: already there, not merged twice",
                     $"Remove {t.Path}\nKeep {dup.Path}",
-                    new List<FileOp> { new(OpKind.Trash, t.Path, null,
+                    new List<FileOp> { new(OpKind.Recycle, t.Path, null,
                         t.Id > 0 ? t.Id : null, dup.Id > 0 ? dup.Id : null) }));
             }
         }
