@@ -21,19 +21,9 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using MusicPlayer.Core.Duplicates;
-using MusicPlayer.Core.Lastfm;
 using MusicPlayer.Core.Library;
-using MusicPlayer.Core.Musixmatch;
-using MusicPlayer.Core.Playback;
 using MusicPlayer.Core.Playlists;
-using MusicPlayer.Core.Radio;
-using MusicPlayer.Core.Tempo;
-using MusicPlayer.Core.Credentials;
-using MusicPlayer.Core.Logging;
-using MusicPlayer.Core.Mpris;
-using MusicPlayer.Core.Playback.Os;
-using MusicPlayer.Core.Visualizer;
+using Track = MusicPlayer.Core.Library.Track;
 
 namespace MusicPlayer.App;
 

@@ -20,7 +20,6 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using MusicPlayer.Core;
 using MusicPlayer.Core.Library;
-using MusicPlayer.Core.Metadata;
 using MusicPlayer.Core.Playlists;
 
 namespace MusicPlayer.App;

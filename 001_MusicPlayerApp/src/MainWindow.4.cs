@@ -28,6 +28,7 @@ using Avalonia.Threading;
 using MusicPlayer.Core;
 using MusicPlayer.Core.Library;
 using MusicPlayer.Core.Playlists;
+using Track = MusicPlayer.Core.Library.Track;
 
 namespace MusicPlayer.App;
 

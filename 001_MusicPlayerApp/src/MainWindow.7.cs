@@ -434,9 +434,6 @@ internal sealed partial class MainWindow : Window
     private static readonly IBrush Red = new SolidColorBrush(Color.Parse("#B3261E"));
     private static readonly IBrush Green = new SolidColorBrush(Color.Parse("#2E7D32"));
     private static readonly IBrush Accent = new SolidColorBrush(Color.Parse("#F08A2E"));
-    // Hairlines: thin lines where one surface meets another
-    private static readonly IBrush Hairline =
-        new SolidColorBrush(Color.FromArgb(36, 128, 128, 128));
     // How list rows are coloured apart: the one under the pointer, the one chosen,
     // and an empty place.
     private static readonly IBrush Hover =

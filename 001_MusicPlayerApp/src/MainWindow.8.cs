@@ -14,7 +14,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Layout;
 using MusicPlayer.Core.Library;
-using MusicPlayer.Core.Library.Lyrics;
 using MusicPlayer.Core.Playlists;
 using Avalonia.Input.Platform;
 using Avalonia.Controls.Primitives;
@@ -22,6 +21,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using MusicPlayer.Core;
+using Track = MusicPlayer.Core.Library.Track;
 
 internal sealed partial class MainWindow : Window
 {
