@@ -282,7 +282,7 @@ public static class LibraryScanner
     /// Appending a separator keeps C:\Music from matching C:\Music2\song.mp3; trailing slashes on
     /// the root are trimmed first.
     /// </summary>
-    private static bool IsUnder(string path, string root)
+    internal static bool IsUnder(string path, string root)
         => path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     public static Track ReadFile(string path)

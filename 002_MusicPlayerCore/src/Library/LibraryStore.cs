@@ -143,9 +143,10 @@ public sealed class LibraryStore : IDisposable
 
     public void AddRoot(string path) => Run("INSERT OR IGNORE INTO roots (path) VALUES ($p)", ("$p", path));
 
+    /// <summary>The root itself or anything under it.</summary>
     static bool Inside(string path, string root)
         => path.TrimEnd('\\', '/').Equals(root.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)
-           || path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+           || LibraryScanner.IsUnder(path, root);
 
     /// <summary>Adds a root unless one already holds it; roots inside the new one give way to it.</summary>
     public (bool added, string? coveredBy, List<string> nested) AddRootSmart(string path)
