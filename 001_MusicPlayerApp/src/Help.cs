@@ -68,7 +68,7 @@ internal static class Help
         // About throws here.
         panel.Children.Add(new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Semplice/Assets/icon.png"))),
+            Source = new Bitmap(AssetLoader.Open(new Uri("avares://MusicPlayerApp/Assets/icon.png"))),
             Width = 72,
             Height = 72,
             HorizontalAlignment = HorizontalAlignment.Left,

@@ -193,7 +193,7 @@ sealed partial class MainWindow : Window
         _toolsShots = toolsShots;
         _toolsMergeSource = toolsMergeSource;
         Title = "Semplice";
-        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Semplice/Assets/icon.ico")));
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://MusicPlayerApp/Assets/icon.ico")));
         Width = 1360;
         Height = 820;
         MinWidth = 900;

@@ -71,7 +71,7 @@ internal sealed class SongPopup : Window
         CanResize = false; Topmost = true;
         ShowInTaskbar = false; ShowActivated = false;
         SystemDecorations = WindowDecorations.None;
-        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Semplice/Assets/icon.ico")));
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://MusicPlayerApp/Assets/icon.ico")));
         // Opacity changes animate over 350 ms, and FadeAway waits 400 ms so the window is hidden
         // only after the fade ends.
         Transitions = new Transitions {
