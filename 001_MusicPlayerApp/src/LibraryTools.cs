@@ -501,8 +501,8 @@ internal sealed class LibraryTools : Window
     static string DedupSummary(Plan plan, bool selectedOnly)
     {
         var sel = plan.Groups.Where(g => !selectedOnly || g.Selected).ToList();
-        var folders = sel.Count(g => g.Ops.Any(o => o.Kind == OpKind.TrashFolder));
-        var files = sel.Sum(g => g.Ops.Count(o => o.Kind == OpKind.Trash));
+        var folders = sel.Count(g => g.Ops.Any(o => o.Kind == OpKind.RecycleFolder));
+        var files = sel.Sum(g => g.Ops.Count(o => o.Kind == OpKind.Recycle));
         return $"Remove {Count(folders, "whole folder")} and {Count(files, "single track")} ({Size(sel.Sum(g => g.Bytes))}) to the Recycle Bin";
     }
 
@@ -901,7 +901,7 @@ internal sealed class LibraryTools : Window
     {
         var sel = plan.Groups.Where(g => g.Selected).ToList();
         var files = sel.Sum(g => g.Ops.Count(o => o.Kind == OpKind.Move));
-        var dups = sel.Sum(g => g.Ops.Count(o => o.Kind == OpKind.Trash));
+        var dups = sel.Sum(g => g.Ops.Count(o => o.Kind == OpKind.Recycle));
         return "Move " + Count(files, "file") + (dups > 0 ? $"; {Count(dups, "duplicate")} to the Recycle Bin" : "");
     }
 

@@ -255,7 +255,7 @@ public static partial class Duplicates
             plan.Groups.Add(new PlanGroup(
                 $"Remove folder {Path.GetFileName(folder)} ({Count(mine.Count, "track")}, {(allExact ? "exact copies" : "same songs")})",
                 $"{folder}\nEvery track is also in {Path.GetFileName(other)} ({other}), which stays.",
-                [new FileOp(OpKind.Recycle, folder, null, null, null,
+                [new FileOp(OpKind.RecycleFolder, folder, null, null, null,
                     mine.ToDictionary(t => t.Id, t => keepers[t.Id].Id))]));
         }
 

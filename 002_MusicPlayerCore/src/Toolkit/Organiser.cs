@@ -38,7 +38,7 @@ public static partial class Organiser
 
   /// <summary>Where this file should live under root. Untagged takes priority over whether the
   /// folder is flagged as a compilation.</summary>
-  public static string TargetPath(Track t, string root, string pattern, bool compilation,
+  public static string TargetPath(Track t, string root, string pattern, bool compilation = false,
     string? albumArtist = null)
   {
     // An untagged track ignores the pattern and goes flat into root\_Unsorted under its own file

@@ -15,6 +15,9 @@ public sealed class PlanGroup(string title, string detail, List<FileOp> ops)
     public string Detail { get; } = detail;
     public List<FileOp> Ops { get; } = ops;
     public bool Selected { get; set; } = true;
+    /// <summary>What the group's files (a whole folder for RecycleFolder) take on disk.</summary>
+    public long Bytes { get; } = ops.Sum(o => o.Kind == OpKind.RecycleFolder && Directory.Exists(o.From)
+        ? Directory.EnumerateFiles(o.From, "*", SearchOption.AllDirectories).Sum(FileOps.Size) : FileOps.Size(o.From));
 }
 
 public sealed class Plan
