@@ -64,7 +64,7 @@ internal static class Help
             ShowInTaskbar = false,
         };
         var panel = new StackPanel { Margin = new Thickness(28, 24), Spacing = 6, Width = 340 };
-        // The icon comes from the Semplice assembly's embedded assets; if it cannot be loaded,
+        // The icon comes from the app assembly's embedded assets; if it cannot be loaded,
         // About throws here.
         panel.Children.Add(new Image
         {

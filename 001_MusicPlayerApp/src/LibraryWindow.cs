@@ -50,9 +50,9 @@ internal sealed class LibraryWindow : Window
     /// </summary>
     private readonly TextBlock _status = new() { FontSize = 12, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
 
-    public LibraryWindow(LibraryStore store, Action<string> added, Action changed, Action rescan)
+    public LibraryWindow(LibraryStore store, Action<string> added, Action changed, Action rescanLibrary)
     {
-        _store = store; _added = added; _changed = changed; _rescan = rescan;
+        _store = store; _added = added; _changed = changed; _rescan = rescanLibrary;
         // The height follows the content up to MaxHeight, so a small library gives a short window;
         // the list's own 420 cap keeps the buttons row in view.
         Title = "Library – Semplice"; Width = 680; SizeToContent = SizeToContent.Height;

@@ -15,6 +15,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -121,6 +123,133 @@ internal sealed partial class MainWindow : Window
         };
     }
 
+    /// <summary>The left column: the + menu that adds folders, playlists and tools, over the
+    /// tree of playlists, smart playlists and folders.</summary>
+    private Control Navigator()
+    {
+        var add = IconButton(Icons.Lines("M12,5 V19 M5,12 H19"), "Add a music folder, a playlist or open the tools");
+        add.Click += (_, _) => new ContextMenu
+        {
+            Items =
+            {
+                Item("Add music folder…", async () => await AddFolder()),
+                Item("Manage music folders…", async () => await ManageLibrary()),
+                Item("New playlist…", async () => await NewPlaylist(null)),
+                Item("New smart playlist…", async () => await EditSmart(null)),
+                Item("Import playlist file…", async () => await ImportPlaylist(null)),
+                Item("Library tools…", async () => await OpenLibraryTools()),
+            }
+        }.Open(add);
+        _tree.ItemTemplate = new FuncTreeDataTemplate<SideNode>((n, _) =>
+        {
+            var label = new TextBlock { Text = n.Label, FontWeight = n.IsHeader ? FontWeight.SemiBold : FontWeight.Normal, Opacity = n.IsHeader ? 0.6 : 1 };
+            ToolTip.SetTip(label, n.Tip);
+            return label;
+        }, n => n.Children);
+        _tree.Styles.Add(new Style(x => x.OfType<TreeViewItem>())
+        {
+            Setters = { new Setter(TreeViewItem.IsExpandedProperty, new ReflectionBinding(nameof(SideNode.IsExpanded)) { Mode = BindingMode.TwoWay }) }
+        });
+        return new DockPanel
+        {
+            Children =
+            {
+                Dock(new DockPanel
+                {
+                    Margin = new Thickness(14, 10, 8, 6),
+                    Children = { Dock(add, Avalonia.Controls.Dock.Right), new TextBlock { Text = "Library", FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center } }
+                }, Avalonia.Controls.Dock.Top),
+                _tree,
+            }
+        };
+    }
+
+    /// <summary>Across the top: the library search and the help menu, with the theme and the
+    /// update check.</summary>
+    private Control Header()
+    {
+        _helpButton = IconButton(new TextBlock { Text = "?", FontSize = 15, FontWeight = FontWeight.SemiBold }, "Help and settings");
+        _helpButton.Click += (_, _) => new ContextMenu
+        {
+            Items =
+            {
+                Item("How to (F1)", () => Help.Open(Help.HowTo)),
+                Item("Manual", () => Help.Open(Help.Manual)),
+                new MenuItem { Header = "Theme", Items = { Item("System", () => SetTheme("System")), Item("Light", () => SetTheme("Light")), Item("Dark", () => SetTheme("Dark")) } },
+                Item("Check for updates", async () => await CheckForUpdate(notify: true)),
+                Item("About", async () => await Help.About().ShowDialog(this)),
+            }
+        }.Open(_helpButton);
+        return new DockPanel
+        {
+            Margin = new Thickness(28, 10, 16, 6),
+            Children = { Dock(_helpButton, Avalonia.Controls.Dock.Right), _search }
+        };
+    }
+
+    /// <summary>The list in the middle: its title, play button and tools, the column headings and
+    /// either the album blocks or the flat rows.</summary>
+    private Control Middle()
+    {
+        _albums.ItemTemplate = new FuncDataTemplate<AlbumGroup>((g, _) => AlbumBlock(g));
+        _tracks.ItemTemplate = new FuncDataTemplate<Row>((r, _) => FlatRow(r));
+        var title = new DockPanel
+        {
+            Margin = new Thickness(28, 8, 20, 4),
+            Children =
+            {
+                Dock(_playList, Avalonia.Controls.Dock.Left),
+                new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Children = { _listTitle, _listInfo } },
+            }
+        };
+        var tools = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(28, 4, 20, 6),
+            Children = { _filter, _orderButton, new StackPanel { Orientation = Orientation.Horizontal, Children = { _viewAlbums, _viewTracks } }, _subfolders, _editSmart }
+        };
+        return new DockPanel
+        {
+            Children =
+            {
+                Dock(title, Avalonia.Controls.Dock.Top),
+                Dock(tools, Avalonia.Controls.Dock.Top),
+                Dock(_empty, Avalonia.Controls.Dock.Top),
+                Dock(_trackHeadings, Avalonia.Controls.Dock.Top),
+                new Panel { Children = { _albums, _tracks } },
+            }
+        };
+    }
+
+    /// <summary>The right column: the playing song's cover and details, then what plays next.</summary>
+    private Control NowPlaying()
+    {
+        var queueHead = new DockPanel
+        {
+            Margin = new Thickness(0, 18, 0, 6),
+            Children = { Dock(_clearQueue, Avalonia.Controls.Dock.Right), Dock(_shuffleQueue, Avalonia.Controls.Dock.Right), _queueTitle }
+        };
+        return new DockPanel
+        {
+            Width = 272, Margin = new Thickness(16, 4, 16, 8),
+            Children =
+            {
+                Dock(new StackPanel
+                {
+                    Children =
+                    {
+                        new Border
+                        {
+                            Width = 240, Height = 240, CornerRadius = new CornerRadius(6), ClipToBounds = true, Background = Placeholder,
+                            HorizontalAlignment = HorizontalAlignment.Left, Child = new Panel { Children = { NoteGlyph(60), _npArt } },
+                        },
+                        _npTitle, _npArtist, _npAlbum, _npComment, queueHead,
+                    }
+                }, Avalonia.Controls.Dock.Top),
+                new ScrollViewer { Content = _upNext },
+            }
+        };
+    }
+
     /// <summary>
     /// Turning the tint off clears the local value rather than setting a colour, so the foreground
     /// falls back to whatever the styles or the parent provide.
@@ -135,6 +264,13 @@ internal sealed partial class MainWindow : Window
     {
         if (on) c.Foreground = Accent;
         else c.ClearValue(TemplatedControl.ForegroundProperty);
+    }
+
+    /// <summary>The now-playing mark on a track line or row: its text in the accent colour.</summary>
+    private static void Paint(Control c, bool on)
+    {
+        if (on) c.SetValue(TextElement.ForegroundProperty, Accent);
+        else c.ClearValue(TextElement.ForegroundProperty);
     }
 
     // ----- library (album header, track lines) --------------------------
@@ -284,7 +420,7 @@ internal sealed partial class MainWindow : Window
         line.PointerExited += (_, _) => { if (!ReferenceEquals(line, _selectedRow)) line.Background = Brushes.Transparent; };
         // Every press selects the line, and a second press within the double-click interval also
         // starts playback.
-        line.PointerPressed += (_, e) => { Select(line, r.Track); if (e.ClickCount >= 2) _ = _player.Play(r.Track); };
+        line.PointerPressed += (_, e) => { Select(line, r.Track); if (e.ClickCount >= 2) Play(r.Index); };
         line.ContextRequested += (_, e) =>
         {
             e.Handled = true;
@@ -292,16 +428,11 @@ internal sealed partial class MainWindow : Window
             // A one-item list lets a single track use the same queue methods as whole albums.
             var on = new List<Track> { track };
             var menu = new ContextMenu();
-            menu.Items.Add(Loop(track));
-            menu.Items.Add(Blockade(track));
-            menu.Items.Add(Item("Play now", () => _ = _player.Play(track)));
+            menu.Items.Add(Item("Play now", () => Play(r.Index)));
             menu.Items.Add(Item("Play next", () => QueueNext(on, track.Title)));
             menu.Items.Add(Item("Add to queue", () => QueueEnd(on, track.Title)));
-            menu.Items.Add(Item("Start station", () => StartRadio(track)));
-            menu.Items.Add(Item("Find lyrics", () => Lyrics(track)));
-            menu.Items.Add(Item("Get love", () => Tag(track)));
             var pl = new MenuItem { Header = "Add to playlist" };
-            FillAddMenu(pl, new[] { track.Id });
+            FillAddMenu(pl, [track.Id]);
             menu.Items.Add(pl);
             menu.Items.Add(Item("Play next in playlist", () => PlaylistNext(_selectedPlaylist!, track)));
             menu.Items.Add(Item("Remove from playlist", () => RemoveFromPlaylist(_selectedPlaylist!, r)));

@@ -55,7 +55,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>Small TextBlock</summary>
-    private static TextBlock Small(string s, double opacity, TextAlignment align = TextAlignment.Left, double width = double.NaN)
+    private static TextBlock Small(string s, double opacity = 0.5, TextAlignment align = TextAlignment.Left, double width = double.NaN)
         => new TextBlock
         {
             Text = s, FontSize = 12, Opacity = opacity, TextAlignment = align, Width = width,

@@ -300,7 +300,7 @@ internal sealed partial class MainWindow : Window
                 : "Nothing after this one.", 0.5));
     }
 
-    private void SetTheme(string name, bool announce = true)
+    private void SetTheme(string name, bool save = true)
     {
         _settings.Theme = name;
         // Any name other than "Light" or "Dark" maps to `ThemeVariant.Default`.
@@ -311,7 +311,7 @@ internal sealed partial class MainWindow : Window
                 "Dark" => ThemeVariant.Dark,
                 _ => ThemeVariant.Default,
             };
-        if (!announce) return; // restoring at startup: no save, no chatter
+        if (!save) return; // restoring at startup: no save, no chatter
         _settings.Save();
         Done(name == "System" ? "Theme follows the system" : name + " theme");
     }
@@ -364,7 +364,7 @@ internal sealed partial class MainWindow : Window
         // An empty list does nothing and shows no message.
         if (tracks.Count == 0) return;
         // In-order play starts at the first track. Any other order passes -1.
-        _player.Play(tracks, start: _settings.Order == PlayOrder.Album ? 0 : -1);
+        _player.Play(tracks, startIndex: _settings.Order == PlayOrder.Album ? 0 : -1);
         Say("Playing " + what);
     }
 

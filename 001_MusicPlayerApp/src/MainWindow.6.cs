@@ -456,7 +456,7 @@ sealed partial class MainWindow : Window
             await NamePrompt.Report(this, "Import playlist", $"{found:N0} of {Count(total, "track")} imported. These {missing.Count} couldn't be found on this computer (moved, deleted, or on a drive that isn't plugged in):", missing);
     }
 
-    async Task EditSmart(SmartPlaylist existing)
+    async Task EditSmart(SmartPlaylist? existing)
     {
         var saved = await new SmartEditor(existing, _store).ShowDialog<SmartPlaylist?>(this);
         // A null result means the editor was closed without saving.
@@ -467,5 +467,48 @@ sealed partial class MainWindow : Window
         // The match count is read from _shownTracks after Show(saved) has run for the saved
         // playlist.
         Done($"Saved {saved.Name}: {Count(_shownTracks.Count, "track")} match");
+    }
+
+    /// <summary>The playlist on screen, when it is one of yours.</summary>
+    CustomPlaylist? _selectedPlaylist => _shown as CustomPlaylist;
+
+    /// <summary>Moves the track in the playlist to just after the song playing now, so the
+    /// playlist reaches it next.</summary>
+    void PlaylistNext(CustomPlaylist? p, Track t)
+    {
+        if (p is null) { Say("Open one of your playlists first"); return; }
+        var tracks = p.Tracks(_store);
+        var at = _player.NowPlaying is { } now && now != t ? tracks.IndexOf(now) + 1 : 0;
+        if (at > tracks.IndexOf(t)) at--;
+        _store.SetPlaylistTracks(p.Id, ListOrdering.Move(tracks, t, at));
+        Show(p);
+        Done(t.Title + " comes next in " + p.Name);
+    }
+
+    void RemoveFromPlaylist(CustomPlaylist? p, Row r)
+    {
+        if (p is null) { Say("Open one of your playlists first"); return; }
+        _store.SetPlaylistTracks(p.Id, p.Tracks(_store).Where(t => t != r.Track).Select(t => t.Id));
+        Show(p);
+        Done("Removed " + r.Track.Title + " from " + p.Name);
+    }
+
+    /// <summary>Takes the track out of the library and its playlists; the file stays.</summary>
+    async Task RemoveTrack(Track t)
+    {
+        if (!await NamePrompt.Confirm(this, $"Remove \"{t.Title}\" from the library? It also leaves any playlists. The file isn't touched.", "Remove", true))
+            return;
+        _store.RemoveTrack(t);
+        if (_shown is not null) Show(_shown);
+        Done("Removed " + t.Title + " from the library");
+    }
+
+    /// <summary>Asks the site for a newer version and says so when there is one. Asked for by hand
+    /// (notify), it skips the weekly wait and also says when there is nothing newer.</summary>
+    async Task CheckForUpdate(bool notify = false)
+    {
+        _update = await Updates.CheckAsync(_settings, force: notify);
+        if (_update is not null) Say($"Version {_update.Version} is out: {_update.Page}", sticky: true);
+        else if (notify) Done("You have the newest version (" + Help.Version + ")");
     }
 }

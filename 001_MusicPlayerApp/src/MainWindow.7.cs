@@ -89,7 +89,7 @@ internal sealed partial class MainWindow : Window
             catch (Exception ex)
             {
                 // Nobody else hears: the thread has no dispatcher to throw to.
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => Say("Library scan stopped: " + ex.Message, danger: true));
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => Say("Library scan stopped: " + ex.Message, error: true));
             }
         })
         { IsBackground = true, Priority = ThreadPriority.Lowest, Name = "Library scan" };
@@ -177,10 +177,10 @@ internal sealed partial class MainWindow : Window
         Capture(this, Path.Combine(_shotsFolder!, "subfolders-off.png"));
         _subfolders.IsChecked = true;
         // Tracks view is captured, then the artist view is restored for the search steps.
-        SetView(artist: false);
+        SetView(albums: false);
         await Task.Delay(800);
         Capture(this, Path.Combine(_shotsFolder!, "tracks-view.png"));
-        SetView(artist: true);
+        SetView(albums: true);
         // Search and its two gestures: `-word` takes a phrase back off, and
         // `year:1985` turns up the songs.
         _search.Text = "abba -live";
@@ -195,7 +195,7 @@ internal sealed partial class MainWindow : Window
         report.Add("search cleared: back to " + _listTitle.Text);
 
         // The first folder with both tracks of its own and tracks in subfolders.
-        var mixed = FolderPlaylist.Tree(_store).Select(f => f.Folder)
+        var mixed = FolderPlaylist.Tree(_store).Select(f => f.Path)
                           .Select(f => (folder: f,
                                         own: new FolderPlaylist(f, "") { IncludeSubfolders = false }.Tracks(_store),
                                         all: new FolderPlaylist(f, "").Tracks(_store)))
@@ -237,7 +237,7 @@ internal sealed partial class MainWindow : Window
             SetListOrder(ordered, ListOrder.AsIs);
         }
         // The update check: what the site offers against the build running.
-        var latest = await Updates.CheckAsync(_settings, silent: true);
+        var latest = await Updates.CheckAsync(_settings, force: true);
         // Alongside what the update check returned, IsNewer is asked whether "0.3.0" beats the
         // running version, as a check on the comparison itself.
         report.Add($"update check: this is {Help.Version}; site offers {(latest is null ? "nothing newer" : latest.Version)}; " +
@@ -479,7 +479,7 @@ internal sealed partial class MainWindow : Window
     // System.Threading.Timer fires on a pool thread, so every announcement of a
     // finished background job waits for the window's own thread first.
     private void WarnLater(string msg) =>
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => Say(msg, danger: true));
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => Say(msg, error: true));
 
     /// <summary>
     /// Adapts the timer's event signature to OnTick, which the screenshot runs also call directly.

@@ -79,7 +79,7 @@ internal sealed partial class MainWindow : Window
         _store.Dispose();
     }
 
-    private static AlbumGroup GroupOf(List<Row> list)
+    private static AlbumGroup MakeGroup(List<Row> list)
     {
         // The first row's track supplies the album, folder, year and genre for the whole group.
         Track? first = list.Count > 0 ? list[0].Track : null;

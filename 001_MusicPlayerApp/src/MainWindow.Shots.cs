@@ -30,7 +30,7 @@ namespace MusicPlayer.App;
 // pop-up and export menu), with a log of what was shown.
 partial class MainWindow
 {
-    async Task RunShots()
+    async Task SiteShots()
     {
         // The null-forgiving operator means _shotsFolder must already be set when this runs.
         var folder = _shotsFolder!;
@@ -56,7 +56,7 @@ partial class MainWindow
 
         // Matches on the exact name and returns the first node found, or null, so each step that
         // uses it is skipped when its node is missing.
-        SideNode? Find(string name) => flat.FirstOrDefault(n => n.Name == name);
+        SideNode? Find(string name) => flat.FirstOrDefault(n => n.Label == name);
 
         // The 800 ms pause gives the selected node's track list time to load before the next
         // capture or lookup.
@@ -257,7 +257,7 @@ partial class MainWindow
         await Task.Delay(500);
         // Flattens the tree again because the earlier snapshot was taken before this playlist
         // existed.
-        var partyNode = Flatten(((ItemsControl)_tree).ItemsSource!.Cast<SideNode>()).FirstOrDefault(n => n.Id == party.Id);
+        var partyNode = Flatten(((ItemsControl)_tree).ItemsSource!.Cast<SideNode>()).FirstOrDefault(n => n.Playlist?.Id == party.Id);
         if (partyNode != null)
         {
             await SelectNode(partyNode);

@@ -203,7 +203,7 @@ sealed partial class MainWindow : Window
         _store = new(Path.Combine(AppSettings.Folder, "library.db"));
         // The player gets the settings' Fades object, so fade options edited in settings and those
         // used by the player come from the same object.
-        _player = new(_store, _settings.Fades, lowLatency: true);
+        _player = new(_store, _settings.Fades, withAudio: true);
         // Screenshot mode starts silent; otherwise the saved volume applies.
         _player.Mix.Volume = _shotsFolder != null ? 0f : _settings.Volume;
         _player.Repeat = _settings.Repeat;

@@ -50,6 +50,15 @@ internal sealed partial class SmartEditor : Window
         [RuleOp.InLastDays] = "in the last (days)", [RuleOp.NotInLastDays] = "not in the last (days)",
     };
 
+    /// <summary>The operators SmartPlaylist.Matches understands for a field: days for dates,
+    /// comparisons for numbers, text tests for the rest.</summary>
+    private static RuleOp[] OpsFor(RuleField f) => f switch
+    {
+        RuleField.Added or RuleField.LastPlayed => [RuleOp.InLastDays, RuleOp.NotInLastDays],
+        RuleField.Year or RuleField.Rating or RuleField.PlayCount or RuleField.Length => [RuleOp.Is, RuleOp.IsNot, RuleOp.AtLeast, RuleOp.AtMost],
+        _ => [RuleOp.Contains, RuleOp.DoesNotContain, RuleOp.Is, RuleOp.IsNot],
+    };
+
     /// <summary>
     /// Position doubles as the sort combo's index, and the first entry is the fallback when a
     /// stored sort is not listed.

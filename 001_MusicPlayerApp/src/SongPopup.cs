@@ -117,7 +117,7 @@ internal sealed class SongPopup : Window
     }
 
     /// <summary>The cover loader and the track are supplied by MainWindow.</summary>
-    public void ShowFor(Track t, Action<Image, Track> loadArt, Window? above)
+    public void ShowFor(Track t, Action<Image, Track> loadArt, Window? above = null)
     {
         _title.Text = t.Title;
         // Blank parts are dropped, so artist "X" with an empty album gives "X" rather than "X · ".

@@ -69,7 +69,7 @@ public static class ListOrdering
     };
 
     /// <summary>True for the sorts that read the tempo.</summary>
-    public static bool UsesTempo(ListOrder o) => o is ListOrder.TempoFlow or ListOrder.TempoRising;
+    public static bool UsesTempo(this ListOrder o) => o is ListOrder.TempoFlow or ListOrder.TempoRising;
 
     /// <summary>Tempo-flow ordering.
     ///
@@ -103,7 +103,7 @@ public static class ListOrdering
         return flow;
     }
 
-    public static bool KeepsAlbums(ListOrder o) => o is ListOrder.AsIs or ListOrder.Artist or ListOrder.Album or ListOrder.Year or ListOrder.Mine;
+    public static bool KeepsAlbums(this ListOrder o) => o is ListOrder.AsIs or ListOrder.Artist or ListOrder.Album or ListOrder.Year or ListOrder.Mine;
 
     /// <summary>Put the tracks into the saved order — <paramref name="saved"/> is the playlist's
     /// own order. Anything in the list that was never placed keeps its own place at the end.</summary>
