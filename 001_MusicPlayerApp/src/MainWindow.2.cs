@@ -191,8 +191,8 @@ internal sealed partial class MainWindow : Window
     /// either the album blocks or the flat rows.</summary>
     private Control Middle()
     {
-        _albums.ItemTemplate = new FuncDataTemplate<AlbumGroup>((g, _) => AlbumBlock(g));
-        _tracks.ItemTemplate = new FuncDataTemplate<Row>((r, _) => FlatRow(r));
+        _albums.ItemTemplate = new FuncDataTemplate<AlbumGroup>((g, _) => g is null ? null : AlbumBlock(g));
+        _tracks.ItemTemplate = new FuncDataTemplate<Row>((r, _) => r is null ? null : FlatRow(r));
         var title = new DockPanel
         {
             Margin = new Thickness(28, 8, 20, 4),
