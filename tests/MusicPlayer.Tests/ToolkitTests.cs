@@ -1,0 +1,79 @@
+using MusicPlayer.Core.Library;
+using MusicPlayer.Core.Toolkit;
+using Xunit;
+
+namespace MusicPlayer.Tests;
+
+public class ToolkitTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("mp-tools-").FullName;
+    readonly LibraryStore _store;
+
+    public ToolkitTests() => _store = new LibraryStore(Path.Combine(_dir, "library.db"));
+
+    public void Dispose() { _store.Dispose(); Directory.Delete(_dir, true); }
+
+    string Root => Path.Combine(_dir, "music");
+
+    Track Add(string relative, string artist, string album, string title, int hz = 440)
+    {
+        var t = new Track { Path = TestFiles.Wav(Path.Combine(Root, relative), hz: hz), Artist = artist, Album = album,
+            Title = title, TrackNumber = 1, Added = DateTime.UtcNow };
+        _store.Save(t);
+        return t;
+    }
+
+    RunResult Run(Plan plan, string what) => FileOps.Run(plan.SelectedOps.ToList(), _store,
+        new HoldingRecycler(Path.Combine(_dir, "bin")), Path.Combine(_dir, "journal.json"), what, [Root]);
+
+    [Fact]
+    public void DuplicatesRecycleTheWorseCopyAndTakeItOutOfTheStore()
+    {
+        Add(Path.Combine("Abba", "Gold", "01 Song.wav"), "Abba", "Gold", "Song");
+        Add(Path.Combine("Downloads", "copy of song.wav"), "Abba", "Gold", "Song");
+        var plan = Duplicates.Find(_store, new Duplicates.Options());
+        var op = Assert.Single(plan.SelectedOps);
+        Assert.Equal(OpKind.RecycleFolder, op.Kind); // every track in it has a better copy elsewhere
+        Assert.Equal(Path.Combine(Root, "Downloads"), op.From);
+
+        var result = Run(plan, "Duplicates");
+        Assert.Empty(result.Problems);
+        Assert.False(Directory.Exists(op.From));
+        Assert.True(File.Exists(Path.Combine(_dir, "bin", "Downloads", "copy of song.wav")));
+        Assert.Equal(["01 Song.wav"], _store.Tracks.Select(t => Path.GetFileName(t.Path)));
+    }
+
+    [Fact]
+    public void OrganiseMovesIntoArtistAlbumFoldersAndUndoPutsThemBack()
+    {
+        var loose = Add(Path.Combine("loose", "x.wav"), "Queen", "Hits", "Song");
+        var old = loose.Path;
+        var result = Run(Organiser.Plan(_store, Root, "{Artist}/{Album}/{Title}"), "Organise");
+        var moved = Path.Combine(Root, "Queen", "Hits", "Song.wav");
+        Assert.Equal(1, result.Done);
+        Assert.True(File.Exists(moved));
+        Assert.Equal(moved, _store.Get(loose.Id)!.Path);
+
+        var journal = System.Text.Json.JsonSerializer.Deserialize<Journal>(File.ReadAllText(Path.Combine(_dir, "journal.json")))!;
+        var (restored, toBin, problems) = FileOps.Undo(journal, _store);
+        Assert.Equal((1, 0, 0), (restored, toBin.Count, problems.Count));
+        Assert.True(File.Exists(old));
+        Assert.Equal(old, _store.Get(loose.Id)!.Path);
+    }
+
+    [Fact]
+    public void MergeMovesSourcesIntoTheDestinationAndSkipsWhatIsAlreadyThere()
+    {
+        var dest = Path.Combine(Root, "All");
+        TestFiles.Wav(Path.Combine(dest, "same.wav"));
+        TestFiles.Wav(Path.Combine(_dir, "a", "same.wav"));
+        TestFiles.Wav(Path.Combine(_dir, "b", "new.wav"), hz: 300);
+        var plan = Merger.Plan(_store, [Path.Combine(_dir, "a"), Path.Combine(_dir, "b")], dest, null!, true);
+        var result = FileOps.Run(plan.SelectedOps.ToList(), _store, new HoldingRecycler(Path.Combine(_dir, "bin")),
+            Path.Combine(_dir, "journal.json"), "Merge", [_dir]);
+        Assert.Empty(result.Problems);
+        Assert.True(File.Exists(Path.Combine(dest, "b", "new.wav")));
+        Assert.False(Directory.Exists(Path.Combine(_dir, "a")));
+        Assert.False(File.Exists(Path.Combine(dest, "a", "same.wav")));
+    }
+}
