@@ -243,5 +243,5 @@ public sealed class LibraryStore : IDisposable
         }
     }
 
-    public void Dispose() => _db.Dispose();
+    public void Dispose() { lock (_lock) _db.Dispose(); }
 }

@@ -243,7 +243,7 @@ public static partial class PlaylistImport
             }
 
             // The file may have moved: the track with the same file name and the most folders in common with the old path.
-            var name = Path.GetFileName(path.Replace('/', '\\').TrimEnd('\\'));
+            var name = Path.GetFileName(path.Replace('\\', '/').TrimEnd('/'));
             // When several library files share the name, the one whose parent folders match most
             // deeply wins, and ties go to the first in library order.
             if (name.Length > 0 && byFile.TryGetValue(name, out var sameName))
