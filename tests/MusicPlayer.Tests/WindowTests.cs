@@ -1,0 +1,156 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using MusicPlayer.App;
+using MusicPlayer.Core.Library;
+using Xunit;
+
+namespace MusicPlayer.Tests;
+
+/// <summary>The app's windows on Avalonia's headless platform, with the settings and library.db in a
+/// temporary folder.</summary>
+public class WindowTests
+{
+    static readonly string Data = Directory.CreateTempSubdirectory("mp-app-").FullName;
+    static readonly HeadlessUnitTestSession Session = Start();
+
+    // Every window and menu item that opens, so a test can find the dialog or menu its click made.
+    static readonly List<Window> Opened = [];
+    static readonly List<MenuItem> Items = [];
+
+    static HeadlessUnitTestSession Start()
+    {
+        Environment.SetEnvironmentVariable("MUSICPLAYER_DATA", Data);
+        var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        session.Dispatch(() =>
+        {
+            Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => Opened.Add(w));
+            Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => Items.Add(m));
+        }, CancellationToken.None).Wait();
+        return session;
+    }
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MusicPlayer.App.App>()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+
+    static Task<bool> Ui(Func<Task> body) => Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
+    static async Task Until(Func<bool> done) { for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50); }
+
+    static IEnumerable<string> Texts(Visual v) => v.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
+
+    static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+
+    /// <summary>Clicks the menu item with this header once it has loaded.</summary>
+    static async Task Choose(string header)
+    {
+        await Until(() => Items.Any(m => Equals(m.Header, header)));
+        var item = Items.Last(m => Equals(m.Header, header));
+        Items.Clear();
+        Click(item);
+    }
+
+    /// <summary>Waits for the dialog with this title; a text answers its box, and the button is pressed.</summary>
+    static async Task<Window> Answer(string title, string? text, string? button)
+    {
+        await Until(() => Opened.Any(w => w.Title == title && w.IsVisible));
+        var dialog = Opened.Last(w => w.Title == title);
+        if (text != null) dialog.GetLogicalDescendants().OfType<TextBox>().First().Text = text;
+        if (button != null) Click(dialog.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, button)));
+        return dialog;
+    }
+
+    static MainWindow Open()
+    {
+        var window = new MainWindow(null);
+        window.Show();
+        return window;
+    }
+
+    static Button Add(MainWindow window) => window.GetVisualDescendants().OfType<Button>()
+        .First(b => ToolTip.GetTip(b) is "Add a music folder, a playlist or open the tools");
+
+    [Fact]
+    public async Task MainWindowScansTheLibraryAndListsItsAlbums()
+    {
+        var root = Path.Combine(Data, "music");
+        TestFiles.Wav(Path.Combine(root, "Abba", "Gold", "01 Dancing Queen.wav"));
+        TestFiles.Wav(Path.Combine(root, "Abba", "Gold", "02 Waterloo.wav"), hz: 660);
+        using (var store = new LibraryStore(Path.Combine(Data, "library.db"))) store.AddRoot(root);
+        await Ui(async () =>
+        {
+            var window = Open();
+            await Until(() => Texts(window).Contains("Waterloo"));
+            Assert.Contains("Gold", Texts(window));
+            Assert.Contains("Waterloo", Texts(window));
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task APlaylistIsCreatedRenamedAndDeletedFromTheNavigator()
+    {
+        await Ui(async () =>
+        {
+            var window = Open();
+            Click(Add(window));
+            await Choose("New playlist…");
+            await Answer("New playlist", "Road trip", "OK");
+            await Until(() => Texts(window).Contains("Road trip"));
+
+            TextBlock Label(string name) => window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == name);
+            Label("Road trip").RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
+            await Choose("Rename…");
+            await Answer("Rename playlist", "Holiday", "OK");
+            await Until(() => Texts(window).Contains("Holiday"));
+            Assert.DoesNotContain("Road trip", Texts(window));
+
+            Label("Holiday").RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
+            await Choose("Delete…");
+            await Answer("Delete", null, "Delete");
+            await Until(() => !Texts(window).Contains("Holiday"));
+            Assert.DoesNotContain("Holiday", Texts(window));
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task TheMiniPlayerOpensAndClosesFromTheMainWindow()
+    {
+        await Ui(async () =>
+        {
+            var window = Open();
+            window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+            await Until(() => Opened.OfType<MiniPlayer>().Any(m => m.IsVisible));
+            var mini = Opened.OfType<MiniPlayer>().Last();
+            Assert.Contains("Nothing playing", Texts(mini));
+            window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+            await Until(() => !mini.IsVisible);
+            Assert.False(mini.IsVisible);
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task TheLibraryAndToolsWindowsOpenFromTheAddMenu()
+    {
+        await Ui(async () =>
+        {
+            var window = Open();
+            Click(Add(window));
+            await Choose("Manage music folders…");
+            var library = await Answer("Library – Semplice", null, null);
+            library.Close();
+            Click(Add(window));
+            await Choose("Library tools…");
+            var tools = await Answer("Library tools – Semplice", null, null);
+            Assert.IsType<LibraryTools>(tools);
+            tools.Close();
+            window.Close();
+        });
+    }
+}
