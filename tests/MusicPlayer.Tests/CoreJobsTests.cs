@@ -67,6 +67,30 @@ public class CoreJobsTests : IDisposable
     }
 
     [Fact]
+    public void SearchAndFolderListsFindTheirTracks()
+    {
+        Track Save(string folder, string title, string artist, int year)
+        {
+            var t = new Track { Path = Path.Combine(Root, folder, title + ".mp3"), Title = title, Artist = artist, Year = year, Added = DateTime.UtcNow };
+            _store.Save(t);
+            return t;
+        }
+        var so = Save("Jazz", "So What", "Miles Davis", 1959);
+        var birds = Save("Jazz Fusion", "Birds of Fire", "Mahavishnu Orchestra", 1973);
+        var voodoo = Save(Path.Combine("Jazz", "Live"), "Miles Runs the Voodoo Down", "Miles Davis", 1970);
+
+        Assert.Equal([so.Path], new SearchResults("miles -voodoo").Tracks(_store).Select(t => t.Path));
+        Assert.Equal([birds.Path, voodoo.Path], LibrarySearch.Search(_store.Tracks, "year:1970-1979").Select(t => t.Path));
+        Assert.Equal([voodoo.Path], LibrarySearch.Search(_store.Tracks, "title:miles").Select(t => t.Path));
+        Assert.Empty(LibrarySearch.Search(_store.Tracks, " \"\" "));
+
+        var jazz = new FolderPlaylist(Path.Combine(Root, "Jazz") + "/", "Jazz"); // not Jazz Fusion
+        Assert.Equal([voodoo.Path, so.Path], jazz.Tracks(_store).Select(t => t.Path).Order());
+        jazz.IncludeSubfolders = false;
+        Assert.Equal([so.Path], jazz.Tracks(_store).Select(t => t.Path));
+    }
+
+    [Fact]
     public void ImportResolvesRelativeMovedAndRemoteEntries()
     {
         var here = TestFiles.Wav(Path.Combine(Root, "lists", "here.wav"));
