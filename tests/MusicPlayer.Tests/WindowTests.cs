@@ -119,6 +119,23 @@ public class WindowTests
     }
 
     [Fact]
+    public async Task ASmartPlaylistIsSavedFromTheEditorWithItsRule()
+    {
+        await Ui(async () =>
+        {
+            var window = Open();
+            Click(Add(window));
+            await Choose("New smart playlist…");
+            var editor = await Answer("New smart playlist", "Nothing", null);
+            editor.GetLogicalDescendants().OfType<TextBox>().Last().Text = "zzz"; // the new list's first rule, Genre contains
+            Click(editor.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "Save")));
+            await Until(() => Texts(window).Any(t => t.Contains("Saved Nothing")));
+            Assert.Contains("✓ Saved Nothing: 0 tracks match", Texts(window));
+            window.Close();
+        });
+    }
+
+    [Fact]
     public async Task TheMiniPlayerOpensAndClosesFromTheMainWindow()
     {
         await Ui(async () =>
