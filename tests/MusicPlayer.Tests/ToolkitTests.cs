@@ -76,4 +76,20 @@ public class ToolkitTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(_dir, "a")));
         Assert.False(File.Exists(Path.Combine(dest, "a", "same.wav")));
     }
+
+    [Fact]
+    public void TargetPathsKeepUntaggedFilesApartAndNeverLeaveAFileNameless()
+    {
+        Track T(string artist, string album, string file, int? number = null) =>
+            new() { Path = Path.Combine("/in", file), Artist = artist, Album = album, Title = "", TrackNumber = number };
+        Assert.Equal(Path.Combine("/out", "_Unsorted", "x.MP3"), Organiser.TargetPath(T("", " ", "x.MP3"), "/out", Organiser.DefaultPattern));
+        Assert.Equal(Path.Combine("/out", "Various Artists", "Hits", "03 song.flac"),
+            Organiser.TargetPath(T("Abba", "Hits", "song.FLAC", 3), "/out", Organiser.DefaultPattern, compilation: true));
+        Assert.Equal(Path.Combine("/out", "Unknown artist", "song.flac"),
+            Organiser.TargetPath(T("", "Hits", "song.FLAC"), "/out", "{Artist}//{Track no.} - {Year}"));
+
+        Assert.Equal(Duplicates.SongKey(new Track { Path = "a", Artist = "Queen", Title = "Don't Stop Me Now - Remastered 2011" }),
+            Duplicates.SongKey(new Track { Path = "b", Artist = "QUEEN", Title = "Don’t stop me now" }));
+        Assert.True(Duplicates.Quality(new Track { Path = "a.wav" }) > Duplicates.Quality(new Track { Path = "b.mp3", Artist = "Q", Album = "A", PlayCount = 99 }));
+    }
 }
