@@ -19,7 +19,7 @@ public class CoreJobsTests : IDisposable
     string Root => Path.Combine(_dir, "music");
 
     [Fact]
-    public void ScanAddsNewFilesAndMarksDeletedOnesMissing()
+    public void ScanAddsNewFilesMarksDeletedOnesMissingAndFollowsMovedOnes()
     {
         var a = TestFiles.Wav(Path.Combine(Root, "Album", "01 First Song.wav"));
         TestFiles.Wav(Path.Combine(Root, "Album", "02 Second Song.wav"), hz: 660);
@@ -29,7 +29,14 @@ public class CoreJobsTests : IDisposable
 
         File.Delete(a);
         Assert.Equal((0, 0, 1, 0), LibraryScanner.Scan(_store));
-        Assert.Equal(["02 Second Song.wav"], _store.Tracks.Select(t => Path.GetFileName(t.Path)));
+        var second = Assert.Single(_store.Tracks);
+
+        // A file moved elsewhere under the root keeps its entry rather than becoming a new track.
+        var moved = Path.Combine(Root, "Moved", "02 Second Song.wav");
+        Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
+        File.Move(second.Path, moved);
+        Assert.Equal((0, 0, 0, 1), LibraryScanner.Scan(_store));
+        Assert.Equal(moved, _store.Get(second.Id)!.Path);
     }
 
     static Track T(string title, int? year = null, int plays = 0, DateTime? added = null, string album = "") =>
@@ -140,5 +147,23 @@ public class CoreJobsTests : IDisposable
         for (var i = 0; i < 100 && player.Mix.Current is null; i++) Thread.Sleep(50);
         player.Tick();
         Assert.Equal(tracks[1], player.NowPlaying);
+    }
+
+    [Fact]
+    public void QueueEditsMoveAndRemoveOnlyWhatIsAheadAndRepeatWrapsAround()
+    {
+        var tracks = Enumerable.Range(1, 4).Select(i => new Track { Path = Path.Combine(Root, $"{i}.wav"), Title = $"T{i}" }).ToList();
+        using var player = new Player(_store, new FadeSettings(), withAudio: false);
+        player.Play(tracks, 1);
+        List<string> Titles() => player.Upcoming().Select(e => e.Track.Title).ToList();
+
+        player.Move(player.Upcoming()[1], 0);
+        Assert.Equal(["T4", "T3"], Titles());
+        player.Remove(player.Upcoming()[0]);
+        Assert.Equal(["T3"], Titles());
+        player.Repeat = true;
+        Assert.Equal(["T3", "T1", "T2"], Titles());
+        player.ClearUpcoming();
+        Assert.Equal(["T1", "T2"], Titles());
     }
 }
