@@ -92,4 +92,23 @@ public class ToolkitTests : IDisposable
             Duplicates.SongKey(new Track { Path = "b", Artist = "QUEEN", Title = "Don’t stop me now" }));
         Assert.True(Duplicates.Quality(new Track { Path = "a.wav" }) > Duplicates.Quality(new Track { Path = "b.mp3", Artist = "Q", Album = "A", PlayCount = 99 }));
     }
+
+    [Fact]
+    public void AFailedOperationIsReportedWhileTheRestCarryOnAndUndoReportsWhatIsGone()
+    {
+        var real = Add("real.wav", "A", "B", "Real");
+        var ops = new List<FileOp>
+        {
+            new(OpKind.Move, Path.Combine(Root, "gone.wav"), Path.Combine(Root, "x", "gone.wav")),
+            new(OpKind.Move, real.Path, Path.Combine(Root, "y", "real.wav")),
+        };
+        var result = FileOps.Run(ops, _store, new HoldingRecycler(Path.Combine(_dir, "bin")), Path.Combine(_dir, "journal.json"), "Move", [Root]);
+        Assert.Equal(1, result.Done);
+        Assert.StartsWith(Path.Combine(Root, "gone.wav") + ":", Assert.Single(result.Problems));
+
+        File.Delete(Path.Combine(Root, "y", "real.wav"));
+        var (restored, _, problems) = FileOps.Undo(result.Journal, _store);
+        Assert.Equal(0, restored);
+        Assert.Single(problems);
+    }
 }
