@@ -7,17 +7,8 @@ using Xunit;
 
 namespace MusicPlayer.Tests;
 
-public class CoreJobsTests : IDisposable
+public class CoreJobsTests : LibraryFolderTests
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("mp-core-").FullName;
-    readonly LibraryStore _store;
-
-    public CoreJobsTests() => _store = new LibraryStore(Path.Combine(_dir, "library.db"));
-
-    public void Dispose() { _store.Dispose(); Directory.Delete(_dir, true); }
-
-    string Root => Path.Combine(_dir, "music");
-
     [Fact]
     public void ScanAddsNewFilesMarksDeletedOnesMissingAndFollowsMovedOnes()
     {

@@ -1,3 +1,5 @@
+using MusicPlayer.Core.Library;
+
 namespace MusicPlayer.Tests;
 
 /// <summary>Writes short mono 16-bit PCM WAV files for the tests.</summary>
@@ -15,4 +17,17 @@ static class TestFiles
         for (var i = 0; i < n; i++) w.Write((short)(8000 * Math.Sin(2 * Math.PI * hz * i / rate)));
         return path;
     }
+}
+
+/// <summary>A temporary folder with a library.db open in it, removed after each test.</summary>
+public abstract class LibraryFolderTests : IDisposable
+{
+    protected readonly string _dir = Directory.CreateTempSubdirectory("mp-").FullName;
+    protected readonly LibraryStore _store;
+
+    protected LibraryFolderTests() => _store = new LibraryStore(Path.Combine(_dir, "library.db"));
+
+    public void Dispose() { _store.Dispose(); Directory.Delete(_dir, true); }
+
+    protected string Root => Path.Combine(_dir, "music");
 }

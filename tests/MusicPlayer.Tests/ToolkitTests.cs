@@ -4,17 +4,8 @@ using Xunit;
 
 namespace MusicPlayer.Tests;
 
-public class ToolkitTests : IDisposable
+public class ToolkitTests : LibraryFolderTests
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("mp-tools-").FullName;
-    readonly LibraryStore _store;
-
-    public ToolkitTests() => _store = new LibraryStore(Path.Combine(_dir, "library.db"));
-
-    public void Dispose() { _store.Dispose(); Directory.Delete(_dir, true); }
-
-    string Root => Path.Combine(_dir, "music");
-
     Track Add(string relative, string artist, string album, string title, int hz = 440)
     {
         var t = new Track { Path = TestFiles.Wav(Path.Combine(Root, relative), hz: hz), Artist = artist, Album = album,

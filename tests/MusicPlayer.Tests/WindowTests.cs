@@ -37,13 +37,23 @@ public class WindowTests
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MusicPlayer.App.App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
 
-    static Task<bool> Ui(Func<Task> body) => Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+    /// <summary>Opens a main window on the UI thread, runs the body with it and closes it.</summary>
+    static Task<bool> InMainWindow(Func<MainWindow, Task> body) => Session.Dispatch(async () =>
+    {
+        var window = new MainWindow(null);
+        window.Show();
+        await body(window);
+        window.Close();
+        return true;
+    }, CancellationToken.None);
 
     static async Task Until(Func<bool> done) { for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50); }
 
     static IEnumerable<string> Texts(Visual v) => v.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
 
     static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+
+    static void Press(Window w, string button) => Click(w.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, button)));
 
     /// <summary>Clicks the menu item with this header once it has loaded.</summary>
     static async Task Choose(string header)
@@ -60,19 +70,16 @@ public class WindowTests
         await Until(() => Opened.Any(w => w.Title == title && w.IsVisible));
         var dialog = Opened.Last(w => w.Title == title);
         if (text != null) dialog.GetLogicalDescendants().OfType<TextBox>().First().Text = text;
-        if (button != null) Click(dialog.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, button)));
+        if (button != null) Press(dialog, button);
         return dialog;
     }
 
-    static MainWindow Open()
+    /// <summary>Chooses an item of the + menu at the top of the navigator.</summary>
+    static Task FromAddMenu(MainWindow window, string header)
     {
-        var window = new MainWindow(null);
-        window.Show();
-        return window;
+        Click(window.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is "Add a music folder, a playlist or open the tools"));
+        return Choose(header);
     }
-
-    static Button Add(MainWindow window) => window.GetVisualDescendants().OfType<Button>()
-        .First(b => ToolTip.GetTip(b) is "Add a music folder, a playlist or open the tools");
 
     [Fact]
     public async Task MainWindowScansTheLibraryAndListsItsAlbums()
@@ -81,66 +88,60 @@ public class WindowTests
         TestFiles.Wav(Path.Combine(root, "Abba", "Gold", "01 Dancing Queen.wav"));
         TestFiles.Wav(Path.Combine(root, "Abba", "Gold", "02 Waterloo.wav"), hz: 660);
         using (var store = new LibraryStore(Path.Combine(Data, "library.db"))) store.AddRoot(root);
-        await Ui(async () =>
+        await InMainWindow(async window =>
         {
-            var window = Open();
             await Until(() => Texts(window).Contains("Waterloo"));
             Assert.Contains("Gold", Texts(window));
             Assert.Contains("Waterloo", Texts(window));
-            window.Close();
         });
     }
 
     [Fact]
     public async Task APlaylistIsCreatedRenamedAndDeletedFromTheNavigator()
     {
-        await Ui(async () =>
+        await InMainWindow(async window =>
         {
-            var window = Open();
-            Click(Add(window));
-            await Choose("New playlist…");
+            await FromAddMenu(window, "New playlist…");
             await Answer("New playlist", "Road trip", "OK");
             await Until(() => Texts(window).Contains("Road trip"));
 
-            TextBlock Label(string name) => window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == name);
-            Label("Road trip").RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
-            await Choose("Rename…");
+            Task FromPlaylistMenu(string name, string header)
+            {
+                window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == name)
+                    .RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
+                return Choose(header);
+            }
+            await FromPlaylistMenu("Road trip", "Rename…");
             await Answer("Rename playlist", "Holiday", "OK");
             await Until(() => Texts(window).Contains("Holiday"));
             Assert.DoesNotContain("Road trip", Texts(window));
 
-            Label("Holiday").RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
-            await Choose("Delete…");
+            await FromPlaylistMenu("Holiday", "Delete…");
             await Answer("Delete", null, "Delete");
             await Until(() => !Texts(window).Contains("Holiday"));
             Assert.DoesNotContain("Holiday", Texts(window));
-            window.Close();
         });
     }
 
     [Fact]
     public async Task ASmartPlaylistIsSavedFromTheEditorWithItsRule()
     {
-        await Ui(async () =>
+        await InMainWindow(async window =>
         {
-            var window = Open();
-            Click(Add(window));
-            await Choose("New smart playlist…");
+            await FromAddMenu(window, "New smart playlist…");
             var editor = await Answer("New smart playlist", "Nothing", null);
             editor.GetLogicalDescendants().OfType<TextBox>().Last().Text = "zzz"; // the new list's first rule, Genre contains
-            Click(editor.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "Save")));
+            Press(editor, "Save");
             await Until(() => Texts(window).Any(t => t.Contains("Saved Nothing")));
             Assert.Contains("✓ Saved Nothing: 0 tracks match", Texts(window));
-            window.Close();
         });
     }
 
     [Fact]
     public async Task TheMiniPlayerOpensAndClosesFromTheMainWindow()
     {
-        await Ui(async () =>
+        await InMainWindow(async window =>
         {
-            var window = Open();
             window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
             await Until(() => Opened.OfType<MiniPlayer>().Any(m => m.IsVisible));
             var mini = Opened.OfType<MiniPlayer>().Last();
@@ -148,26 +149,21 @@ public class WindowTests
             window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
             await Until(() => !mini.IsVisible);
             Assert.False(mini.IsVisible);
-            window.Close();
         });
     }
 
     [Fact]
     public async Task TheLibraryAndToolsWindowsOpenFromTheAddMenu()
     {
-        await Ui(async () =>
+        await InMainWindow(async window =>
         {
-            var window = Open();
-            Click(Add(window));
-            await Choose("Manage music folders…");
+            await FromAddMenu(window, "Manage music folders…");
             var library = await Answer("Library – Semplice", null, null);
             library.Close();
-            Click(Add(window));
-            await Choose("Library tools…");
+            await FromAddMenu(window, "Library tools…");
             var tools = await Answer("Library tools – Semplice", null, null);
             Assert.IsType<LibraryTools>(tools);
             tools.Close();
-            window.Close();
         });
     }
 }
