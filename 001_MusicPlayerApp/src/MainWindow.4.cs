@@ -60,10 +60,11 @@ internal sealed partial class MainWindow : Window
         Done(text.Length == 0 ? "Comment removed from " + t.Title : "Comment saved on " + t.Title);
     }
 
-    /// The tracks of a list in the order it's (or would be) shown in.
-    private List<Track> OrderedTracks(Playlist p)
+    /// The tracks of a list in the order it's (or would be) shown in; given tracks (a folder with
+    /// or without its subfolders) are put in that list's order.
+    private List<Track> OrderedTracks(Playlist p, List<Track>? tracks = null)
     {
-        var tracks = Tracksof(p);
+        tracks ??= Tracksof(p);
         var key = ListKey(p);
         var order = _settings.ListOrders.GetValueOrDefault(key);
         // A Mine order uses the user's saved arrangement when one exists. Without one it falls
@@ -337,14 +338,14 @@ internal sealed partial class MainWindow : Window
         // Otherwise it plays the one meaning there is.
         if (p is not FolderPlaylist folder)
         {
-            PlayTracks(Tracksof(p), p.Name);
+            PlayTracks(OrderedTracks(p), p.Name);
             return;
         }
         // Builds the folder's rule twice, once without and once with subfolders, to compare how
         // many tracks each finds.
         var here = new FolderPlaylist(folder.Folder, folder.Name) { IncludeSubfolders = false };
-        var everything = new FolderPlaylist(folder.Folder, folder.Name) { IncludeSubfolders = true }.Tracks(_store);
-        var onlyHere = here.Tracks(_store);
+        var everything = OrderedTracks(folder, new FolderPlaylist(folder.Folder, folder.Name) { IncludeSubfolders = true }.Tracks(_store));
+        var onlyHere = OrderedTracks(folder, here.Tracks(_store));
         // Equal counts mean the subfolders add nothing, so playback starts without offering a
         // menu.
         if (onlyHere.Count == everything.Count) { PlayTracks(everything, folder.Name); return; }

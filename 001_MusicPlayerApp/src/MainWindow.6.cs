@@ -227,17 +227,18 @@ sealed partial class MainWindow : Window
             var all = new FolderPlaylist(fold.Folder, fold.Name).Tracks(_store).Count;
             if (here.Count != all)
             {
-                menu.Items.Add(Item("Play everything (with subfolders)", () => PlayTracks(new FolderPlaylist(fold.Folder, fold.Name).Tracks(_store), fold.Name + " and its subfolders")));
+                menu.Items.Add(Item("Play everything (with subfolders)", () => PlayTracks(OrderedTracks(fold, new FolderPlaylist(fold.Folder, fold.Name).Tracks(_store)), fold.Name + " and its subfolders")));
                 var whole = Item(here.Count == 0 ? "Play this folder only (no tracks of its own)"
-                    : "Play this folder only (" + Count(here.Count, "track") + ")", () => PlayTracks(here, fold.Name + " (this folder only)"));
+                    : "Play this folder only (" + Count(here.Count, "track") + ")", () => PlayTracks(OrderedTracks(fold, here), fold.Name + " (this folder only)"));
                 // The entry stays visible but disabled when the folder has no tracks of its own.
                 whole.IsEnabled = here.Count > 0;
                 menu.Items.Add(whole);
                 splitFolder = true;
             }
         }
-        // Plain Play goes through Tracksof, so the subfolder setting decides what plays.
-        if (!splitFolder) menu.Items.Add(Item("Play", () => PlayTracks(Tracksof(p), p.Name)));
+        // Plain Play goes through Tracksof, so the subfolder setting decides what plays, in the
+        // list's order.
+        if (!splitFolder) menu.Items.Add(Item("Play", () => PlayTracks(OrderedTracks(p), p.Name)));
         menu.Items.Add(Item("Play next", () => QueueNext(Tracksof(p), p.Name)));
         menu.Items.Add(Item("Add to queue", () => QueueEnd(Tracksof(p), p.Name)));
 

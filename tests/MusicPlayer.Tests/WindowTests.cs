@@ -77,22 +77,31 @@ public class WindowTests
     /// <summary>Chooses an item of the + menu at the top of the navigator.</summary>
     static Task FromAddMenu(MainWindow window, string header)
     {
-        Click(window.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is "Add a music folder, a playlist or open the tools"));
+        ClickTip(window, "Add a music folder, a playlist or open the tools");
         return Choose(header);
     }
 
+    static void ClickTip(Window w, string tip) => Click(w.GetVisualDescendants().OfType<Button>().First(b => Equals(ToolTip.GetTip(b), tip)));
+
     [Fact]
-    public async Task MainWindowScansTheLibraryAndListsItsAlbums()
+    public async Task MainWindowScansTheLibraryListsItsAlbumsAndPlaysThemInTheListsOrder()
     {
         var root = Path.Combine(Data, "music");
         TestFiles.Wav(Path.Combine(root, "Abba", "Gold", "01 Dancing Queen.wav"));
         TestFiles.Wav(Path.Combine(root, "Abba", "Gold", "02 Waterloo.wav"), hz: 660);
+        TestFiles.Wav(Path.Combine(root, "Abba", "Gold", "03 Angel Eyes.wav"), hz: 550);
         using (var store = new LibraryStore(Path.Combine(Data, "library.db"))) store.AddRoot(root);
         await InMainWindow(async window =>
         {
-            await Until(() => Texts(window).Contains("Waterloo"));
+            await Until(() => Texts(window).Contains("Angel Eyes"));
             Assert.Contains("Gold", Texts(window));
             Assert.Contains("Waterloo", Texts(window));
+
+            ClickTip(window, "Order of this list (and the order it plays in)");
+            await Choose("     Title");
+            ClickTip(window, "Play all");
+            await Until(() => window.Title != "Semplice");
+            Assert.Contains("Angel Eyes", window.Title);
         });
     }
 
