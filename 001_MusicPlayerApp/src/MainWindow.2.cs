@@ -180,6 +180,8 @@ internal sealed partial class MainWindow : Window
                 Item("About", async () => await Help.About().ShowDialog(this)),
             }
         }.Open(_helpButton);
+        ToolTip.SetTip(_search, "Words find titles, artists, albums, genres and folders. \"A phrase\" in quotes, -word leaves out," +
+            " title:, artist:, album:, genre: or folder: searches one field, and year:1985 or year:1970-1979 a year or range.");
         return new DockPanel
         {
             Margin = new Thickness(28, 10, 16, 6),
