@@ -123,23 +123,31 @@ internal sealed partial class MainWindow : Window
         };
     }
 
-    /// <summary>The left column: the + menu that adds folders, playlists and tools, over the
-    /// tree of playlists, smart playlists and folders.</summary>
+    /// <summary>The left column: the + menu that adds folders and playlists and the ⋯ menu that
+    /// manages the folders and opens the tools, over the tree of playlists, smart playlists and
+    /// folders.</summary>
     private Control Navigator()
     {
-        var add = IconButton(Icons.Lines("M12,5 V19 M5,12 H19"), "Add a music folder, a playlist or open the tools");
+        var add = IconButton(Icons.Lines("M12,5 V19 M5,12 H19"), "Add a music folder or a playlist");
         add.Click += (_, _) => new ContextMenu
         {
             Items =
             {
                 Item("Add music folder…", async () => await AddFolder()),
-                Item("Manage music folders…", async () => await ManageLibrary()),
                 Item("New playlist…", async () => await NewPlaylist(null)),
                 Item("New smart playlist…", async () => await EditSmart(null)),
                 Item("Import playlist file…", async () => await ImportPlaylist(null)),
-                Item("Library tools…", async () => await OpenLibraryTools()),
             }
         }.Open(add);
+        var more = IconButton(new TextBlock { Text = "⋯", FontSize = 15, FontWeight = FontWeight.SemiBold }, "Manage music folders and open the tools");
+        more.Click += (_, _) => new ContextMenu
+        {
+            Items =
+            {
+                Item("Manage music folders…", async () => await ManageLibrary()),
+                Item("Library tools…", async () => await OpenLibraryTools()),
+            }
+        }.Open(more);
         _tree.ItemTemplate = new FuncTreeDataTemplate<SideNode>((n, _) =>
         {
             var label = new TextBlock { Text = n.Label, FontWeight = n.IsHeader ? FontWeight.SemiBold : FontWeight.Normal, Opacity = n.IsHeader ? 0.6 : 1 };
@@ -157,7 +165,7 @@ internal sealed partial class MainWindow : Window
                 Dock(new DockPanel
                 {
                     Margin = new Thickness(14, 10, 8, 6),
-                    Children = { Dock(add, Avalonia.Controls.Dock.Right), new TextBlock { Text = "Library", FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center } }
+                    Children = { Dock(more, Avalonia.Controls.Dock.Right), Dock(add, Avalonia.Controls.Dock.Right), new TextBlock { Text = "Library", FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center } }
                 }, Avalonia.Controls.Dock.Top),
                 _tree,
             }

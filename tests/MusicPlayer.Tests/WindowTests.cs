@@ -74,12 +74,14 @@ public class WindowTests
         return dialog;
     }
 
-    /// <summary>Chooses an item of the + menu at the top of the navigator.</summary>
-    static Task FromAddMenu(MainWindow window, string header)
+    /// <summary>Chooses an item of the menu whose button at the top of the navigator has this tip.</summary>
+    static Task FromMenu(MainWindow window, string tip, string header)
     {
-        ClickTip(window, "Add a music folder, a playlist or open the tools");
+        ClickTip(window, tip);
         return Choose(header);
     }
+
+    const string AddMenu = "Add a music folder or a playlist", MoreMenu = "Manage music folders and open the tools";
 
     static void ClickTip(Window w, string tip) => Click(w.GetVisualDescendants().OfType<Button>().First(b => Equals(ToolTip.GetTip(b), tip)));
 
@@ -110,7 +112,7 @@ public class WindowTests
     {
         await InMainWindow(async window =>
         {
-            await FromAddMenu(window, "New playlist…");
+            await FromMenu(window, AddMenu, "New playlist…");
             await Answer("New playlist", "Road trip", "OK");
             await Until(() => Texts(window).Contains("Road trip"));
 
@@ -137,7 +139,7 @@ public class WindowTests
     {
         await InMainWindow(async window =>
         {
-            await FromAddMenu(window, "New smart playlist…");
+            await FromMenu(window, AddMenu, "New smart playlist…");
             var editor = await Answer("New smart playlist", "Nothing", null);
             editor.GetLogicalDescendants().OfType<TextBox>().Last().Text = "zzz"; // the new list's first rule, Genre contains
             Press(editor, "Save");
@@ -162,14 +164,14 @@ public class WindowTests
     }
 
     [Fact]
-    public async Task TheLibraryAndToolsWindowsOpenFromTheAddMenu()
+    public async Task TheLibraryAndToolsWindowsOpenFromTheMoreMenu()
     {
         await InMainWindow(async window =>
         {
-            await FromAddMenu(window, "Manage music folders…");
+            await FromMenu(window, MoreMenu, "Manage music folders…");
             var library = await Answer("Library – Semplice", null, null);
             library.Close();
-            await FromAddMenu(window, "Library tools…");
+            await FromMenu(window, MoreMenu, "Library tools…");
             var tools = await Answer("Library tools – Semplice", null, null);
             Assert.IsType<LibraryTools>(tools);
             tools.Close();
