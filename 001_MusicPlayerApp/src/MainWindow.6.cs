@@ -505,11 +505,14 @@ sealed partial class MainWindow : Window
     }
 
     /// <summary>Asks the site for a newer version and says so when there is one. Asked for by hand
-    /// (notify), it skips the weekly wait and also says when there is nothing newer.</summary>
+    /// (notify), it skips the weekly wait and also says when there is nothing newer, or, when the
+    /// check time stayed as it was, that the site couldn't be reached.</summary>
     async Task CheckForUpdate(bool notify = false)
     {
+        var lastCheck = _settings.LastUpdateCheck;
         _update = await Updates.CheckAsync(_settings, force: notify);
         if (_update is not null) Say($"Version {_update.Version} is out: {_update.Page}", sticky: true);
+        else if (notify && _settings.LastUpdateCheck == lastCheck) Say("Couldn't reach the update site to check for a newer version", error: true);
         else if (notify) Done("You have the newest version (" + Help.Version + ")");
     }
 }

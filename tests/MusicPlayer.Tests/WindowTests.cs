@@ -149,6 +149,18 @@ public class WindowTests
     }
 
     [Fact]
+    public async Task CheckingForUpdatesByHandSaysWhenTheSiteCantBeReached()
+    {
+        await InMainWindow(async window =>
+        {
+            await FromMenu(window, "Help and settings", "Check for updates");
+            await Until(() => Texts(window).Any(t => t.Contains("update site")));
+            Assert.Contains("Couldn't reach the update site to check for a newer version", Texts(window));
+            Assert.DoesNotContain(Texts(window), t => t.Contains("newest version"));
+        });
+    }
+
+    [Fact]
     public async Task TheMiniPlayerOpensAndClosesFromTheMainWindow()
     {
         await InMainWindow(async window =>
