@@ -328,11 +328,13 @@ internal sealed partial class MainWindow : Window
             _mini.Position = new PixelPoint(area.Right - (int)((_mini.Width + 24) * s), area.Bottom - (int)((_mini.Height + 24) * s));
         }
 
+        // The position is saved while the window is still open: once closed it reads 0,0.
+        _mini.Closing += (_, _) =>
+        {
+            if (_mini != null) { _settings.MiniX = _mini.Position.X; _settings.MiniY = _mini.Position.Y; _settings.Save(); }
+        };
         _mini.Closed += (_, _) =>
         {
-            // _mini is still set here so its position can be saved, and it is only set to null
-            // afterwards.
-            if (_mini != null) { _settings.MiniX = _mini.Position.X; _settings.MiniY = _mini.Position.Y; _settings.Save(); }
             _mini = null;
             Show();                                  // closing the small player puts the big one back
             Activate();
