@@ -220,10 +220,11 @@ internal sealed partial class MainWindow : Window
         _tree.ContextRequested += (_, e) => NavigatorMenu(e);
         // The Row's Index is what gets played.
         _tracks.DoubleTapped += (_, _) => { if (_tracks.SelectedItem is Row r) Play(r.Index); };
-        _tracks.KeyDown += (_, e) =>
+        // On the tunnel route, so Enter reaches this before the ListBox takes it.
+        _tracks.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Enter && _tracks.SelectedItem is Row r) { Play(r.Index); e.Handled = true; }
-        };
+        }, RoutingStrategies.Tunnel);
 
         // Right-click a selection, not just the row under the cursor — your selection keeps every song you picked.
         _tracks.ContextRequested += (_, e) =>
