@@ -6,6 +6,8 @@ namespace MusicPlayer.Tests;
 
 public class ToolkitTests : LibraryFolderTests
 {
+    public ToolkitTests() => _store.AddRoot(Root);
+
     Track Add(string relative, string artist, string album, string title, int hz = 440)
     {
         var t = new Track { Path = TestFiles.Wav(Path.Combine(Root, relative), hz: hz), Artist = artist, Album = album,
@@ -53,7 +55,7 @@ public class ToolkitTests : LibraryFolderTests
     }
 
     [Fact]
-    public void MergeMovesSourcesIntoTheDestinationAndSkipsWhatIsAlreadyThere()
+    public void MergeMovesSourcesIntoTheDestinationSkipsWhatIsAlreadyThereAndUndoTakesThemOutOfTheLibrary()
     {
         var dest = Path.Combine(Root, "All");
         TestFiles.Wav(Path.Combine(dest, "same.wav"));
@@ -66,6 +68,12 @@ public class ToolkitTests : LibraryFolderTests
         Assert.True(File.Exists(Path.Combine(dest, "b", "new.wav")));
         Assert.False(Directory.Exists(Path.Combine(_dir, "a")));
         Assert.False(File.Exists(Path.Combine(dest, "a", "same.wav")));
+
+        _store.Scan();
+        Assert.Contains(_store.Tracks, t => t.Path == Path.Combine(dest, "b", "new.wav"));
+        Assert.Equal(1, FileOps.Undo(result.Journal, _store).restored);
+        Assert.True(File.Exists(Path.Combine(_dir, "b", "new.wav")));
+        Assert.Equal([Path.Combine(dest, "same.wav")], _store.AllTracks.Select(t => t.Path));
     }
 
     [Fact]

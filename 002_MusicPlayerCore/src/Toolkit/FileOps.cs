@@ -101,9 +101,11 @@ public static class FileOps
     }
 
     /// <summary>Moves the journal's moved files back, newest first, and their library entries
-    /// with them. Recycled items can't be fetched back: they are listed in toBin.</summary>
+    /// with them; an entry whose file goes back outside every root leaves the library. Recycled
+    /// items can't be fetched back: they are listed in toBin.</summary>
     public static (int restored, List<string> toBin, List<string> problems) Undo(Journal journal, LibraryStore store)
     {
+        var roots = store.Roots();
         var restored = 0;
         var toBin = new List<string>();
         var problems = new List<string>();
@@ -114,7 +116,11 @@ public static class FileOps
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(op.From)!);
                 File.Move(op.To!, op.From);
-                if (store.GetByPath(op.To!) is { } t) store.MovePath(t, op.From);
+                if (store.GetByPath(op.To!) is { } t)
+                {
+                    if (roots.Any(r => LibraryScanner.IsUnder(op.From, r))) store.MovePath(t, op.From);
+                    else store.RemoveTrack(t);
+                }
                 restored++;
             }
             catch (Exception e) { problems.Add($"{op.To}: {e.Message}"); }
