@@ -236,11 +236,11 @@ sealed partial class MainWindow : Window
                 splitFolder = true;
             }
         }
-        // Plain Play goes through Tracksof, so the subfolder setting decides what plays, in the
-        // list's order.
+        // Play, Play next and Add to queue read Tracksof through OrderedTracks, so the subfolder setting decides
+        // what plays, in the list's order.
         if (!splitFolder) menu.Items.Add(Item("Play", () => PlayTracks(OrderedTracks(p), p.Name)));
-        menu.Items.Add(Item("Play next", () => QueueNext(Tracksof(p), p.Name)));
-        menu.Items.Add(Item("Add to queue", () => QueueEnd(Tracksof(p), p.Name)));
+        menu.Items.Add(Item("Play next", () => QueueNext(OrderedTracks(p), p.Name)));
+        menu.Items.Add(Item("Add to queue", () => QueueEnd(OrderedTracks(p), p.Name)));
 
         // Rule editing, like renaming and deleting, is offered for smart playlists only when their
         // Id is above 0.
