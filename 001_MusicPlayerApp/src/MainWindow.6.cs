@@ -236,8 +236,8 @@ sealed partial class MainWindow : Window
                 splitFolder = true;
             }
         }
-        // Play, Play next and Add to queue read Tracksof through OrderedTracks, so the subfolder setting decides
-        // what plays, in the list's order.
+        // Play, Play next and Add to queue read Tracksof through OrderedTracks, so the subfolder
+        // setting decides what plays, in the list's order.
         if (!splitFolder) menu.Items.Add(Item("Play", () => PlayTracks(OrderedTracks(p), p.Name)));
         menu.Items.Add(Item("Play next", () => QueueNext(OrderedTracks(p), p.Name)));
         menu.Items.Add(Item("Add to queue", () => QueueEnd(OrderedTracks(p), p.Name)));
