@@ -345,7 +345,7 @@ internal sealed partial class MainWindow : Window
         // many tracks each finds.
         var here = new FolderPlaylist(folder.Folder, folder.Name) { IncludeSubfolders = false };
         var everything = OrderedTracks(folder, new FolderPlaylist(folder.Folder, folder.Name) { IncludeSubfolders = true }.Tracks(_store));
-        var onlyHere = OrderedTracks(folder, here.Tracks(_store));
+        var onlyHere = here.Tracks(_store);
         // Equal counts mean the subfolders add nothing, so playback starts without offering a
         // menu.
         if (onlyHere.Count == everything.Count) { PlayTracks(everything, folder.Name); return; }
@@ -353,7 +353,7 @@ internal sealed partial class MainWindow : Window
         flyout.Items.Add(Item("Play everything (" + Count(everything.Count, "track") + ")",
             () => PlayTracks(everything, folder.Name + " and its subfolders")));
         var here_ = Item(onlyHere.Count == 0 ? "This folder only (no tracks of its own)" : "This folder only (" + Count(onlyHere.Count, "track") + ")",
-            () => PlayTracks(onlyHere, folder.Name + " (this folder only)"));
+            () => PlayTracks(OrderedTracks(folder, onlyHere), folder.Name + " (this folder only)"));
         // The option is greyed out when the folder has no tracks of its own.
         here_.IsEnabled = onlyHere.Count > 0;
         flyout.Items.Add(here_);
