@@ -25,6 +25,9 @@ public class AudioTests : IDisposable
         using var again = new LibraryStore(db);
         Assert.Equal(t.Analysis, again.Tracks.Single().Analysis);
         Assert.False(LibraryScanner.EnsureAnalysis(again, new Track { Path = Path.Combine(_dir, "none.wav") }));
+        // A 384 kHz source steps more than four frames for each frame at 44.1 kHz.
+        var resampler = new Resampler(384000, 44100, d => { d.Fill(0.5f); return d.Length / 2; });
+        Assert.Equal(44100, resampler.Read(new float[44100 * 2]));
     }
 
     [Fact]
@@ -59,6 +62,9 @@ public class AudioTests : IDisposable
         Assert.True(plan.FadeOutA);
         // After a trusted outro and no intro, B fades in quickly.
         Assert.Equal((long)(1.5 * 44100), FadePlan.Make(a, Analysis(200, 0, 0), settings, false).FadeInFrames);
+
+        // A fade set shorter than the half-second minimum takes the setting.
+        Assert.Equal(13230, FadePlan.Make(a, Analysis(200, 0, 0), new FadeSettings { FadeSeconds = 0.3 }, false).FadeFrames);
 
         // -20 LUFS to -14 is 6 dB, cut to 2 dB by the -3 dB peak.
         Assert.Equal(1.259, FadePlan.LevelGain(a, settings), 3);

@@ -62,7 +62,8 @@ public sealed record FadePlan(long OverlapStartA, long FadeFrames, long StopA, l
         long outroFrames = a.EndFrame - a.OutroStartFrame;
         // An outro of at least 2 s (88200 frames) is trusted as a natural ending.
         bool downbeat = outroFrames >= Hz * 2;
-        long minimum = Hz / 2;
+        // Half a second, or the whole fade when the setting is shorter than that.
+        long minimum = Math.Min(Hz / 2, want);
 
         // 1. Normally A fades out and dies inside its own quiet final phrase.
         long fadeFrames = downbeat

@@ -74,8 +74,8 @@ public sealed class Resampler
     private bool Refill()
     {
         // Frame k-1 becomes the new frame 0, so the point before the current position survives the
-        // shift.
-        int drop = Math.Max(0, (int)_pos - 1);
+        // shift. A step of more than four frames can put it past every buffered frame; then all go.
+        int drop = Math.Min(_frames, Math.Max(0, (int)_pos - 1));
         if (drop > 0)
         {
             Array.Copy(_buf, drop * 2, _buf, 0, (_frames - drop) * 2);
