@@ -168,14 +168,13 @@ public sealed class Player : IDisposable
         if (_source.Count == 0) return;
 
         // An index of -1 picks a random start only in Shuffle; the other orders start from the top
-        // of the list.
+        // of the list, and in ShuffleAlbums the dealt albums decide the first track.
+        bool randomAlbumFirst = Order == PlayOrder.ShuffleAlbums && startIndex < 0;
         if (startIndex < 0) startIndex = Order == PlayOrder.Shuffle ? Random.Shared.Next(_source.Count) : 0;
         if (startIndex < 0 || startIndex >= _source.Count) startIndex = 0;
 
         Entry first = _source[startIndex];
-        // An explicit index 0 and -1 both reach here as 0, so in ShuffleAlbums either one lets the
-        // dealt albums decide the first track.
-        Deal(first, randomAlbumFirst: Order == PlayOrder.ShuffleAlbums && startIndex == 0);
+        Deal(first, randomAlbumFirst);
         // Deal has set _pos to the starting entry's place in the new queue.
         PlayAt(_pos);
         QueueChanged?.Invoke();
@@ -448,7 +447,8 @@ public sealed class Player : IDisposable
         if (!force && (Mix.Next is not null || _preparingNext)) return;
         // Forcing bumps _nextGen so a deck still being made for the old queue is thrown away when
         // its task finishes.
-        if (force) _nextGen++;
+        // A forced preparation owns the flag from here; the outdated task leaves it alone.
+        if (force) { _nextGen++; _preparingNext = false; }
 
         int pos = _pos + 1;
         if (pos >= _order.Count)
@@ -468,15 +468,15 @@ public sealed class Player : IDisposable
         {
             try
             {
-                LibraryScanner.EnsureAnalysis(_store, a);
                 // If the next track can't be analyzed, a problem is reported and no next deck is
-                // set; the current track's result is not checked.
+                // set; if the current one can't, B follows at A's end without a fade.
+                bool analysedA = LibraryScanner.EnsureAnalysis(_store, a);
                 if (!LibraryScanner.EnsureAnalysis(_store, b))
                 {
                     Problem?.Invoke("Skipping " + Path.GetFileName(b.Path) + " (can't read it)");
                     return;
                 }
-                FadePlan plan = FadePlan.Make(a.Analysis!, b.Analysis!, Settings, albumInOrder);
+                FadePlan plan = analysedA ? FadePlan.Make(a.Analysis!, b.Analysis!, Settings, albumInOrder) : FadePlan.None;
                 Deck deck = Open(nextEntry);
                 // During an analysis (seconds for a track nobody looked at) the user may have
                 // changed course: a deck from an outdated plan is dropped, not mixed in.
@@ -484,7 +484,7 @@ public sealed class Player : IDisposable
                 Mix.SetNext(deck, plan);
             }
             catch (Exception ex) { Problem?.Invoke("Can't open " + Path.GetFileName(b.Path) + ": " + ex.Message); }
-            finally { _preparingNext = false; }
+            finally { if (nextGen == _nextGen) _preparingNext = false; }
         });
     }
 

@@ -138,6 +138,19 @@ public class CoreJobsTests : LibraryFolderTests
         for (var i = 0; i < 100 && player.Mix.Current is null; i++) Thread.Sleep(50);
         player.Tick();
         Assert.Equal(tracks[1], player.NowPlaying);
+
+        // The playing file changed and can't be analysed again: the next track still follows it.
+        tracks[1].Analysis = null;
+        File.Delete(tracks[1].Path);
+        player.Tick();
+        for (var i = 0; i < 100 && player.Mix.Next is null; i++) Thread.Sleep(50);
+        Assert.Equal(extra, (player.Mix.Next?.Tag as Player.Entry)?.Track);
+
+        // A chosen first row plays first in album shuffle too.
+        var albums = Enumerable.Range(1, 10).Select(i => new Track { Path = Path.Combine(Root, $"{i}.mp3"), Album = $"A{i}" }).ToList();
+        player.SetOrder(PlayOrder.ShuffleAlbums);
+        player.Play(albums, 0);
+        Assert.DoesNotContain(albums[0], player.Upcoming().Select(e => e.Track));
     }
 
     [Fact]
