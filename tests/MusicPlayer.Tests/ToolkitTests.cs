@@ -40,11 +40,13 @@ public class ToolkitTests : LibraryFolderTests
     public void OrganiseMovesIntoArtistAlbumFoldersAndUndoPutsThemBack()
     {
         var loose = Add(Path.Combine("loose", "x.wav"), "Queen", "Hits", "Song");
+        var home = Add(Path.Combine("Queen", "Hits", "Song.wav"), "Queen", "Hits", "Song", hz: 660); // a copy already in place
         var old = loose.Path;
         var result = Run(Organiser.Plan(_store, Root, "{Artist}/{Album}/{Title}"), "Organise");
-        var moved = Path.Combine(Root, "Queen", "Hits", "Song.wav");
+        var moved = Path.Combine(Root, "Queen", "Hits", "Song (2).wav");
         Assert.Equal(1, result.Done);
         Assert.True(File.Exists(moved));
+        Assert.Equal(home.Path, _store.Get(home.Id)!.Path);
         Assert.Equal(moved, _store.Get(loose.Id)!.Path);
 
         var journal = System.Text.Json.JsonSerializer.Deserialize<Journal>(File.ReadAllText(Path.Combine(_dir, "journal.json")))!;

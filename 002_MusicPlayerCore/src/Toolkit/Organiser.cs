@@ -142,11 +142,11 @@ public static partial class Organiser
       if (string.Equals(target, t.Path, StringComparison.OrdinalIgnoreCase)) { taken.Add(target); continue; }  // already home
 
       var free = target;
-      // Bumps the suffix while the name is claimed, or while it exists on disk as a file that is
-      // not one of these tracks. For example "01 Song.flac" becomes "01 Song (2).flac", then
-      // "(3)".
-      for (var i = 2; taken.Contains(free) || File.Exists(free) && !tracks.Any(
-        x => string.Equals(x.Path, free, StringComparison.OrdinalIgnoreCase)); i++)
+      // Bumps the suffix while the name is claimed, or while it exists on disk as a file that no
+      // track planned so far moves away. For example "01 Song.flac" becomes "01 Song (2).flac",
+      // then "(3)".
+      for (var i = 2; taken.Contains(free) || File.Exists(free) && !moves.Any(
+        m => string.Equals(m.T.Path, free, StringComparison.OrdinalIgnoreCase)); i++)
         free = Path.Combine(Path.GetDirectoryName(target)!,
           $"{Path.GetFileNameWithoutExtension(target)} ({i}){Path.GetExtension(target)}");
       taken.Add(free);
