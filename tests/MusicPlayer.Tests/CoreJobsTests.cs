@@ -86,6 +86,11 @@ public class CoreJobsTests : LibraryFolderTests
         Assert.Equal([voodoo.Path, so.Path], jazz.Tracks(_store).Select(t => t.Path).Order());
         jazz.IncludeSubfolders = false;
         Assert.Equal([so.Path], jazz.Tracks(_store).Select(t => t.Path));
+
+        // Jazz Live sits under Jazz in the tree, not under Jazz Fusion.
+        _store.AddRoot(Root);
+        Assert.Equal([Root, Path.GetDirectoryName(so.Path), Path.GetDirectoryName(voodoo.Path), Path.GetDirectoryName(birds.Path)],
+            FolderPlaylist.Tree(_store).Select(r => r.Path));
     }
 
     [Fact]

@@ -70,7 +70,10 @@ public sealed class FolderPlaylist : Playlist
             // The trim makes the root-plus-separator test and the length checks below line up
             // whether or not the root was stored with a trailing slash.
             string root = root0.TrimEnd('\\', '/');
-            var chain = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+            // The separator sorts before every other character, so a folder's subfolders follow it
+            // straight away, ahead of a sibling such as "Jazz Fusion" after "Jazz".
+            var chain = new SortedSet<string>(Comparer<string>.Create((x, y) => string.Compare(
+                x.Replace(Path.DirectorySeparatorChar, '\0'), y.Replace(Path.DirectorySeparatorChar, '\0'), StringComparison.OrdinalIgnoreCase)));
 
             foreach (string f in seen)
             {
@@ -97,7 +100,7 @@ public sealed class FolderPlaylist : Playlist
         }
 
         // Roots appear in the order Roots returns them, each followed by its own folders sorted
-        // ordinally, ignoring case.
+        // ordinally by path level, ignoring case.
         return rows;
     }
 }
