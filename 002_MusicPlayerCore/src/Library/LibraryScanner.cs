@@ -60,11 +60,12 @@ public static class LibraryScanner
                 }
                 else if (existing is not null)
                 {
+                    // The file changed: analyse again, and take the header's length meanwhile.
+                    existing.Analysis = null; existing.Bpm = null;
                     ReadTags(existing);
                     existing.FileModified = mod;
                     existing.Size = info.Length;
                     existing.Missing = false;
-                    existing.Analysis = null; existing.Bpm = null; // the file changed: analyse again
                     batch.Add(existing);
                     updated++;
                 }

@@ -83,9 +83,10 @@ public static class LibrarySearch
             var field = Field.Any;
             int colon = query.IndexOf(':', i);
             // The colon must come before the end of this word, so in "love title:x" it belongs to
-            // the second word. An unknown prefix, or Any, leaves the colon in the searched text.
+            // the second word. An unknown prefix, a number such as the 3 of "3:45", or Any, leaves
+            // the colon in the searched text.
             int space = IndexOfSpaceOutsideQuotes(query, i);
-            if (colon > i && (space < 0 || colon < space)
+            if (colon > i && (space < 0 || colon < space) && char.IsLetter(query[i])
                 && Enum.TryParse(query[i..colon], true, out Field f) && f != Field.Any)
             {
                 field = f;

@@ -81,10 +81,11 @@ public static class PlaylistExport
                               + Path.GetExtension(t.Path);
                         try
                         {
+                            // The source is opened first, so a file that can't be read leaves no entry.
+                            using var src = File.OpenRead(t.Path);
                             var e = zip.CreateEntry(folder + "/" + entry, CompressionLevel.NoCompression);
                             // The entry keeps the source file's modification time.
                             e.LastWriteTime = File.GetLastWriteTime(t.Path);
-                            using (var src = File.OpenRead(t.Path))
                             using (var dst = e.Open())
                                 src.CopyTo(dst);
                             bytes += new FileInfo(t.Path).Length;

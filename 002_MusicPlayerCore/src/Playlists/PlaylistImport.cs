@@ -87,7 +87,7 @@ public static partial class PlaylistImport
         // 133. Running out of bytes, or a sixth group (shift past 28), fails.
         while (true) { if (p >= b.Length || shift > 28) return false; byte c = b[p++]; len |= (c & 0x7F) << shift; if ((c & 0x80) == 0) break; shift += 7; }
         // A zero length fails as well, so an empty string never counts as a parsed entry.
-        if (len <= 0 || p + len > b.Length) return false;
+        if (len <= 0 || len > b.Length - p) return false;
         // Strict UTF-8: a lenient GetString would return a path that nobody can read.
         try { s = new UTF8Encoding(false, true).GetString(b, p, len); } catch (DecoderFallbackException) { return false; }
         // p moves past the text only once decoding has succeeded.
