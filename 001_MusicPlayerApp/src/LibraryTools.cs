@@ -434,11 +434,22 @@ internal sealed class LibraryTools : Window
             return;
 
         _beforeRun();
-        var (restored, toBin, problems) = await Task.Run(() => FileOps.Undo(journal, _store));
-        // Marks this journal as spent so it is skipped next time; overwrite replaces an older
-        // marker of the same name.
-        File.Move(last!, last!.Replace(".json", ".undone.json"), overwrite: true);
+        (int restored, List<string> toBin, List<string> problems) undone;
+        try
+        {
+            undone = await Task.Run(() => FileOps.Undo(journal, _store));
+            // Marks this journal as spent so it is skipped next time; overwrite replaces an older
+            // marker of the same name.
+            File.Move(last!, last!.Replace(".json", ".undone.json"), overwrite: true);
+        }
+        catch (Exception e)
+        {
+            _afterRun();
+            await NamePrompt.Report(this, "Undo", "Undo stopped: " + e.Message);
+            return;
+        }
         _afterRun();
+        var (restored, toBin, problems) = undone;
         // Problems come first, then one line per binned item so the user can find them to restore
         // by hand.
         var notes = problems.Concat(toBin.Select(b => "In the Recycle Bin: " + b)).ToList();

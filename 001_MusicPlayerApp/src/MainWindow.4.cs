@@ -43,11 +43,12 @@ internal sealed partial class MainWindow : Window
         if (entered == null) return;
         var text = entered.Trim();
         if (text == t.Comment) return;
+        var old = t.Comment;
         t.Comment = text;
-        // If the save fails, the error is reported and the method returns before any panel or list
-        // is updated.
+        // If the save fails, the old note is put back, the error is reported and the method
+        // returns before any panel or list is updated.
         try { _store.Save(t); }
-        catch (Exception ex) { Say("Comment not saved: " + ex.Message, error: true); return; }
+        catch (Exception ex) { t.Comment = old; Say("Comment not saved: " + ex.Message, error: true); return; }
         // The now-playing panel shows the note only for the track playing now. An empty note hides
         // the panel entirely.
         if (t == _player.NowPlaying)

@@ -260,11 +260,12 @@ internal sealed partial class MainWindow : Window
             {
                 var pop = new SongPopup();
                 // Shown with a comment
+                var comment = now.Comment;
                 now.Comment = "A test comment: shown under the title";
-                // The comment is set only while the pop-up is built from the track, then cleared
-                // to an empty string.
+                // The comment is set only while the pop-up is built from the track, then the
+                // track's own comment is put back.
                 pop.ShowFor(now, (img, tr) => LoadArt(img, tr, 160), _mini);
-                now.Comment = "";
+                now.Comment = comment;
                 await Task.Delay(800);
                 Capture(pop, Path.Combine(_shotsFolder!, "popup.png"));
                 report.Add($"song pop-up: shown {pop.IsVisible}, on top {pop.Topmost}, focused {pop.IsActive}, at {pop.Position} (mini at {_mini.Position}), size {pop.Bounds.Size}");
