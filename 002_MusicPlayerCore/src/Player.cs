@@ -87,8 +87,8 @@ public sealed class Player : IDisposable
     private MusicPlayer.Core.Audio.Deck? _lastCurrent;
 
     /// <summary>
-    /// Set on the UI thread and cleared in the background task's finally block, so it is read
-    /// across threads.
+    /// Set on the UI thread and cleared in the latest background task's finally block, so it is
+    /// read across threads.
     /// </summary>
     private volatile bool _preparingNext;
 
@@ -446,8 +446,7 @@ public sealed class Player : IDisposable
         if (cur?.Tag is not Entry currentEntry) return;
         if (!force && (Mix.Next is not null || _preparingNext)) return;
         // Forcing bumps _nextGen so a deck still being made for the old queue is thrown away when
-        // its task finishes.
-        // A forced preparation owns the flag from here; the outdated task leaves it alone.
+        // its task finishes, and takes the busy flag over, which that task then leaves alone.
         if (force) { _nextGen++; _preparingNext = false; }
 
         int pos = _pos + 1;
