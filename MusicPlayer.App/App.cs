@@ -23,14 +23,14 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
         {
-            // `--shots <dir> [<root>]` and `--site-shots <dir> [<root>]`
+            // `--shots <dir> [<music>]` and `--site-shots <dir> [<music>]`
             // render screenshots through the same MainWindow the app runs.
-            var (shotsDir, webRoot) = lifetime.Args switch
+            var (shotsDir, shotsMusic) = lifetime.Args switch
             {
                 { Length: >= 3 } a when a[0] == "--shots" => (a[1], a[2]),
-                { Length: >= 3 } c when c[0] == "--site-shots" => (c[1], c[2]),
-                { Length: 2 } b when b[0] == "--shots" => (b[1], (string?)null),
-                { Length: 2 } d when d[0] == "--site-shots" => (d[1], (string?)null),
+                { Length: >= 3 } a when a[0] == "--site-shots" => (a[1], a[2]),
+                { Length: 2 } a when a[0] == "--shots" => (a[1], (string?)null),
+                { Length: 2 } a when a[0] == "--site-shots" => (a[1], (string?)null),
                 _ => ((string?)null, (string?)null),
             };
             // Only the first argument is checked, so a lone "--site-shots" still sets this to true
@@ -38,13 +38,12 @@ public partial class App : Application
             bool siteShots = lifetime.Args?.Length >= 1 &&
                 lifetime.Args[0] == "--site-shots";
 
-            // `--tools-shots <toolsRoot> <shotsDir> <part>` captures the
-            // tool pages, one part at a time.
+            // `--tools-shots <shotsDir> <music> <merge source>` captures the
+            // tool pages.
             if (lifetime.Args is { Length: >= 4 } t
                 && t[0] == "--tools-shots")
             {
-                // Here the tools root comes before the shots directory, the reverse of the --shots
-                // order.
+                // The same order as --shots, with the merge source last.
                 lifetime.MainWindow = new MainWindow(
                     t[1], t[2], false, true, t[3]);
             }
@@ -53,7 +52,7 @@ public partial class App : Application
                 // Any other arguments, such as "--tools-shots a b" with only three items, reach
                 // this branch with null paths.
                 lifetime.MainWindow =
-                    new MainWindow(shotsDir, webRoot, siteShots, false, null);
+                    new MainWindow(shotsDir, shotsMusic, siteShots, false, null);
             }
         }
 

@@ -65,7 +65,7 @@ internal sealed partial class MainWindow : Window
     /// or without its subfolders) are put in that list's order.
     private List<Track> OrderedTracks(Playlist p, List<Track>? tracks = null)
     {
-        tracks ??= Tracksof(p);
+        tracks ??= TracksOf(p);
         var key = ListKey(p);
         var order = _settings.ListOrders.GetValueOrDefault(key);
         // A Mine order uses the user's saved arrangement when one exists. Without one it falls
@@ -353,11 +353,11 @@ internal sealed partial class MainWindow : Window
         var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
         flyout.Items.Add(Item("Play everything (" + Count(everything.Count, "track") + ")",
             () => PlayTracks(everything, folder.Name + " and its subfolders")));
-        var here_ = Item(onlyHere.Count == 0 ? "This folder only (no tracks of its own)" : "This folder only (" + Count(onlyHere.Count, "track") + ")",
+        var thisFolderOnly = Item(onlyHere.Count == 0 ? "This folder only (no tracks of its own)" : "This folder only (" + Count(onlyHere.Count, "track") + ")",
             () => PlayTracks(OrderedTracks(folder, onlyHere), folder.Name + " (this folder only)"));
         // The option is greyed out when the folder has no tracks of its own.
-        here_.IsEnabled = onlyHere.Count > 0;
-        flyout.Items.Add(here_);
+        thisFolderOnly.IsEnabled = onlyHere.Count > 0;
+        flyout.Items.Add(thisFolderOnly);
         flyout.ShowAt(anchor);
     }
 

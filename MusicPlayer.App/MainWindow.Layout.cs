@@ -444,8 +444,8 @@ internal sealed partial class MainWindow : Window
             var pl = new MenuItem { Header = "Add to playlist" };
             FillAddMenu(pl, [track.Id]);
             menu.Items.Add(pl);
-            menu.Items.Add(Item("Play next in playlist", () => PlaylistNext(_selectedPlaylist!, track)));
-            menu.Items.Add(Item("Remove from playlist", () => RemoveFromPlaylist(_selectedPlaylist!, r)));
+            menu.Items.Add(Item("Play next in playlist", () => PlaylistNext(SelectedPlaylist, track)));
+            menu.Items.Add(Item("Remove from playlist", () => RemoveFromPlaylist(SelectedPlaylist, r)));
             menu.Items.Add(new Separator());
             menu.Items.Add(Item("Remove", () => _ = RemoveTrack(track)));
             menu.Open(line);

@@ -196,7 +196,7 @@ sealed partial class MainWindow : Window
     }
 
     /// <summary>A folder's tracks include its subfolders when the setting says so.</summary>
-    List<Track> Tracksof(Playlist p)
+    List<Track> TracksOf(Playlist p)
     {
         // The flag is set on the playlist object before each read, so a changed setting applies
         // the next time tracks are read.
@@ -228,15 +228,15 @@ sealed partial class MainWindow : Window
             if (here.Count != all)
             {
                 menu.Items.Add(Item("Play everything (with subfolders)", () => PlayTracks(OrderedTracks(fold, new FolderPlaylist(fold.Folder, fold.Name).Tracks(_store)), fold.Name + " and its subfolders")));
-                var whole = Item(here.Count == 0 ? "Play this folder only (no tracks of its own)"
+                var thisFolderOnly = Item(here.Count == 0 ? "Play this folder only (no tracks of its own)"
                     : "Play this folder only (" + Count(here.Count, "track") + ")", () => PlayTracks(OrderedTracks(fold, here), fold.Name + " (this folder only)"));
                 // The entry stays visible but disabled when the folder has no tracks of its own.
-                whole.IsEnabled = here.Count > 0;
-                menu.Items.Add(whole);
+                thisFolderOnly.IsEnabled = here.Count > 0;
+                menu.Items.Add(thisFolderOnly);
                 splitFolder = true;
             }
         }
-        // Play, Play next and Add to queue read Tracksof through OrderedTracks, so the subfolder
+        // Play, Play next and Add to queue read TracksOf through OrderedTracks, so the subfolder
         // setting decides what plays, in the list's order.
         if (!splitFolder) menu.Items.Add(Item("Play", () => PlayTracks(OrderedTracks(p), p.Name)));
         menu.Items.Add(Item("Play next", () => QueueNext(OrderedTracks(p), p.Name)));
@@ -471,7 +471,7 @@ sealed partial class MainWindow : Window
     }
 
     /// <summary>The playlist on screen, when it is one of yours.</summary>
-    CustomPlaylist? _selectedPlaylist => _shown as CustomPlaylist;
+    CustomPlaylist? SelectedPlaylist => _shown as CustomPlaylist;
 
     /// <summary>Moves the track in the playlist to just after the song playing now, so the
     /// playlist reaches it next.</summary>

@@ -28,7 +28,7 @@ internal sealed partial class SmartEditor : Window
     /// A rule row's field combo uses this array's positions as its SelectedIndex, and both FillOps
     /// and Current map that index back to a RuleField through it.
     /// </summary>
-    private static readonly (RuleField F, string L)[] Fields =
+    private static readonly (RuleField Field, string Label)[] Fields =
     {
         (RuleField.Artist, "Artist"), (RuleField.Title, "Title"),
         (RuleField.Album, "Album"), (RuleField.Genre, "Genre"),
@@ -63,7 +63,7 @@ internal sealed partial class SmartEditor : Window
     /// Position doubles as the sort combo's index, and the first entry is the fallback when a
     /// stored sort is not listed.
     /// </summary>
-    private static readonly (SmartSort S, string L)[] Sorts =
+    private static readonly (SmartSort Sort, string Label)[] Sorts =
     {
         (SmartSort.AlbumOrder, "Album order"), (SmartSort.Random, "Random"),
         (SmartSort.MostPlayed, "Most played"), (SmartSort.LeastPlayed, "Least played"),
@@ -104,10 +104,10 @@ internal sealed partial class SmartEditor : Window
         _name = new TextBox { Width = 300, PlaceholderText = "e.g. 80s pop I love", Text = existing?.Name ?? "" };
         _match = new ComboBox { ItemsSource = new[] { "all", "any" }, SelectedIndex = r.MatchAll ? 0 : 1 };
         _rules = new StackPanel { Spacing = 6 };
-        _sort = new ComboBox { ItemsSource = Sorts.Select(s => s.L).ToList(), SelectedIndex = 0, Width = 160 };
+        _sort = new ComboBox { ItemsSource = Sorts.Select(s => s.Label).ToList(), SelectedIndex = 0, Width = 160 };
         // FindIndex returns -1 when the stored sort is not in Sorts, and Math.Max turns that into
         // 0, which is Album order.
-        _sort.SelectedIndex = Math.Max(0, Array.FindIndex(Sorts, s => s.S == r.Sort));
+        _sort.SelectedIndex = Math.Max(0, Array.FindIndex(Sorts, s => s.Sort == r.Sort));
         _limit = new NumericUpDown { Minimum = 0, Maximum = 100000, Increment = 25, Value = r.Limit, Width = 140, FormatString = "0" };
         _count = new TextBlock { Opacity = 0.75, VerticalAlignment = VerticalAlignment.Center };
         _problem = new TextBlock { Foreground = new SolidColorBrush(Color.Parse("#B3261E")), TextWrapping = TextWrapping.Wrap };
@@ -168,8 +168,8 @@ internal sealed partial class SmartEditor : Window
     {
         var field = new ComboBox
         {
-            ItemsSource = Fields.Select(f => f.L).ToList(), Width = 160,
-            SelectedIndex = Math.Max(0, Array.FindIndex(Fields, f => f.F == r.Field)),
+            ItemsSource = Fields.Select(f => f.Label).ToList(), Width = 160,
+            SelectedIndex = Math.Max(0, Array.FindIndex(Fields, f => f.Field == r.Field)),
         };
         var op = new ComboBox { Width = 180 };
         var val = new TextBox { Width = 170, Text = r.Value };
@@ -185,7 +185,7 @@ internal sealed partial class SmartEditor : Window
         // which Current reads to turn a selected index back into a RuleOp.
         void FillOps(RuleOp? want)
         {
-            var ops = OpsFor(Fields[Math.Max(0, field.SelectedIndex)].F);
+            var ops = OpsFor(Fields[Math.Max(0, field.SelectedIndex)].Field);
             op.ItemsSource = ops.Select(o => OpLabels[o]).ToList();
             op.Tag = ops;
             // If no operator is wanted, or the field does not offer it (IndexOf gives -1), the
@@ -212,11 +212,11 @@ internal sealed partial class SmartEditor : Window
     private SmartRules Current() => new SmartRules
     {
         MatchAll = _match.SelectedIndex == 0,
-        Sort = Sorts[Math.Max(0, _sort.SelectedIndex)].S,
+        Sort = Sorts[Math.Max(0, _sort.SelectedIndex)].Sort,
         Limit = (int)_limit.Value.GetValueOrDefault(),
         Rules = _rows.Select(r => new SmartRule
         {
-            Field = Fields[Math.Max(0, r.Field.SelectedIndex)].F,
+            Field = Fields[Math.Max(0, r.Field.SelectedIndex)].Field,
             Op = ((RuleOp[])r.Op.Tag!)[Math.Max(0, r.Op.SelectedIndex)],
             Value = r.Val.Text?.Trim() ?? "",
         }).ToList(),

@@ -73,10 +73,10 @@ public sealed class TrackReader : IDisposable
         long srcFrame = _resampler != null ? (long)(frame * (double)_decoder.SampleRate / Output.SampleRate) : frame;
         // The decoder seeks by sample count across all channels, so a 6-channel source at frame
         // 1000 gets 6000.
-        long bytes = srcFrame * _srcChannels;
+        long samples = srcFrame * _srcChannels;
         // A position beyond int range can't be passed to the decoder, so the seek fails.
-        if (bytes > int.MaxValue) return false;
-        if (!_decoder.Seek((int)bytes)) return false;
+        if (samples > int.MaxValue) return false;
+        if (!_decoder.Seek((int)samples)) return false;
         _resampler?.Reset();
         PositionFrames = frame;
         return true;
@@ -91,11 +91,11 @@ public sealed class TrackReader : IDisposable
         if (_srcChannels == 2)
             return _decoder.Decode(dst[..(wantFrames * 2)]) / 2;
         // The scratch buffer grows to hold the requested frames in the source channel count.
-        int wantBytes = wantFrames * _srcChannels;
-        if (_scratch.Length < wantBytes) _scratch = new float[wantBytes];
+        int wantSamples = wantFrames * _srcChannels;
+        if (_scratch.Length < wantSamples) _scratch = new float[wantSamples];
         // Dividing by the channel count turns samples into whole frames, dropping any partial
         // frame.
-        int got = _decoder.Decode(_scratch.AsSpan(0, wantBytes)) / _srcChannels;
+        int got = _decoder.Decode(_scratch.AsSpan(0, wantSamples)) / _srcChannels;
         for (int i = 0; i < got; i++)
         {
             if (_srcChannels == 1) dst[i * 2] = dst[i * 2 + 1] = _scratch[i];
