@@ -52,7 +52,7 @@ internal sealed class LibraryTools : Window
     /// Backslashes separate levels, and the last level is the file name. Parse turns this into
     /// three levels: ["{Album artist}"], ["{Album}"] and ["{Track no.}", " ", "{Title}"].
     /// </summary>
-    const string DefaultPattern = "{Album artist}\\{Album}\\{Track no.} {Title}";
+    const string DefaultPattern = Organiser.DefaultPattern;
 
     readonly LibraryStore _store;
     readonly AppSettings _settings;

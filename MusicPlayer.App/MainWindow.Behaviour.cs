@@ -400,8 +400,8 @@ internal sealed partial class MainWindow : Window
         // between zero and above zero, not on every slider move.
         if (muted == _showingMuted) return;
         _showingMuted = muted;
-        _mute.Content = muted ? Icons.Lines("M15.5,9 L21.5,15 M21.5,9 L15.5,15", 18, "M3,9 H7 L12,5 V19 L7,15 H3 Z")
-                              : Icons.Lines("M15.5,8.5 C17,10 17,14 15.5,15.5 M18,6 C21,9 21,15 18,18", 18, "M3,9 H7 L12,5 V19 L7,15 H3 Z");
+        _mute.Content = muted ? Icons.Lines(Icons.MutedX, 18, Icons.Speaker)
+                              : Icons.Lines(Icons.Waves, 18, Icons.Speaker);
         // ClearValue, not a fixed colour, so the styled foreground comes back when unmuted.
         if (muted) _mute.Foreground = Accent; else _mute.ClearValue(Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty);
         ToolTip.SetTip(_mute, muted ? "Unmute (M)" : "Mute (M)");
@@ -452,7 +452,7 @@ internal sealed partial class MainWindow : Window
             Orientation = Orientation.Horizontal, Spacing = 6,
             Children =
             {
-                Icons.Lines("M3,7 H7 C12,7 12,17 17,17 H21 M18,14 L21,17 L18,20 M3,17 H7 C9,17 10,15.5 11,14 M13,10 C14,8.5 15,7 17,7 H21 M18,4 L21,7 L18,10", 17),
+                Icons.Lines(Icons.Shuffle, 17),
                 new TextBlock
                 {
                     Text = _settings.Order == PlayOrder.Shuffle ? "Shuffle"

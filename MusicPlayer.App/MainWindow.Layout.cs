@@ -42,7 +42,7 @@ internal sealed partial class MainWindow : Window
             Orientation = Orientation.Horizontal, Spacing = 6,
             Children =
             {
-                Icons.Lines("M3,17 C8,17 10,7 21,7 M3,7 C8,7 10,17 21,17", 17),
+                Icons.Lines(Icons.Fade, 17),
                 _fadeButtonText,
             }
         };
@@ -128,7 +128,7 @@ internal sealed partial class MainWindow : Window
     /// folders.</summary>
     private Control Navigator()
     {
-        var add = IconButton(Icons.Lines("M12,5 V19 M5,12 H19"), "Add a music folder or a playlist");
+        var add = IconButton(Icons.Lines(Icons.Plus), "Add a music folder or a playlist");
         add.Click += (_, _) => new ContextMenu
         {
             Items =
@@ -139,7 +139,7 @@ internal sealed partial class MainWindow : Window
                 Item("Import playlist file…", async () => await ImportPlaylist(null)),
             }
         }.Open(add);
-        var more = IconButton(new TextBlock { Text = "⋯", FontSize = 15, FontWeight = FontWeight.SemiBold }, "Manage music folders and open the tools");
+        var more = IconButton(Icons.Filled(Icons.More), "Manage music folders and open the tools");
         more.Click += (_, _) => new ContextMenu
         {
             Items =
@@ -293,7 +293,7 @@ internal sealed partial class MainWindow : Window
         {
             Classes = { "albumplay" }, Width = 46, Height = 46, CornerRadius = new CornerRadius(23),
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
-            Margin = new Thickness(0, 0, 10, 10), Content = Icons.Filled("M8,5 L19,12 L8,19 Z", 20),
+            Margin = new Thickness(0, 0, 10, 10), Content = Icons.Filled(Icons.Play, 20),
             IsVisible = false,
         };
         ToolTip.SetTip(playAlbum, "Play album");

@@ -45,12 +45,12 @@ sealed partial class MainWindow : Window
     /// Cancelled in the Closing handler.
     /// </summary>
     CancellationTokenSource _background = new();
-    readonly Button _prev = IconButton(Icons.Filled("M6,5 H8 V19 H6 Z M19,5 L9,12 L19,19 Z", 16), "Previous");
-    readonly Control _playIcon = Icons.Filled("M8,5 L19,12 L8,19 Z", 24);
-    readonly Control _pauseIcon = Icons.Filled("M7,5 H11 V19 H7 Z M13,5 H17 V19 H13 Z", 24);
+    readonly Button _prev = IconButton(Icons.Filled(Icons.Prev, 16), "Previous");
+    readonly Control _playIcon = Icons.Filled(Icons.Play, 24);
+    readonly Control _pauseIcon = Icons.Filled(Icons.Pause, 24);
     readonly Button _play = new() { Classes = { "icon" } };
     bool _showingPause = true;
-    readonly Button _next = IconButton(Icons.Filled("M16,5 H18 V19 H16 Z M5,5 L15,12 L5,19 Z", 16), "Next");
+    readonly Button _next = IconButton(Icons.Filled(Icons.Next, 16), "Next");
     readonly Image _barArt = new() { Width = 46, Height = 46, Stretch = Stretch.UniformToFill };
     readonly TextBlock _barTitle = new() { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
     readonly TextBlock _barArtist = new()
@@ -63,18 +63,18 @@ sealed partial class MainWindow : Window
     readonly TextBlock _elapsed = Small("", 0.6, TextAlignment.Right, 44);
     readonly TextBlock _total = Small("", 0.6, TextAlignment.Left, 44);
     readonly Button _shuffle = IconButton(
-        Icons.Lines("M3,7 H7 C12,7 12,17 17,17 H21 M18,14 L21,17 L18,20 M3,17 H7 C9,17 10,15.5 11,14 M13,10 C14,8.5 15,7 17,7 H21 M18,4 L21,7 L18,10"),
+        Icons.Lines(Icons.Shuffle),
         "Play order");
     readonly TextBlock _queueTitle = new() { FontSize = 11, FontWeight = FontWeight.SemiBold, Opacity = 0.5, VerticalAlignment = VerticalAlignment.Center };
     readonly Button _clearQueue = new()
     { Content = "Clear", Classes = { "quiet" }, FontSize = 11, Padding = new Thickness(6, 2), IsVisible = false };
     readonly Button _shuffleQueue = new()
     { Content = "Shuffle", Classes = { "quiet" }, FontSize = 11, Padding = new Thickness(6, 2), IsVisible = false };
-    readonly Button _repeat = IconButton(Icons.Lines("M4,11 V9 C4,7 5.5,6 7,6 H19 M16,3 L19,6 L16,9 M20,13 V15 C20,17 18.5,18 17,18 H5 M8,21 L5,18 L8,15"), "Repeat");
+    readonly Button _repeat = IconButton(Icons.Lines(Icons.Repeat), "Repeat");
     readonly Button _fadeButton = new() { Classes = { "icon" } };
     readonly TextBlock _fadeButtonText = Small("", 0.8, TextAlignment.Left, double.NaN);
-    readonly Button _mute = IconButton(Icons.Lines("M15.5,8.5 C17,10 17,14 15.5,15.5 M18,6 C21,9 21,15 18,18",
-        18, "M3,9 H7 L12,5 V19 L7,15 H3 Z"), "Mute");
+    readonly Button _mute = IconButton(Icons.Lines(Icons.Waves,
+        18, Icons.Speaker), "Mute");
     /// <summary>
     /// Uses the same 0 to 1 scale as _player.Mix.Volume, which the constructor also sets from
     /// _settings.Volume.
@@ -96,7 +96,7 @@ sealed partial class MainWindow : Window
     readonly Button _playList = new()
     {
         Classes = { "albumplay" }, Width = 42, Height = 42, CornerRadius = new CornerRadius(21), VerticalAlignment = VerticalAlignment.Center,
-        Content = Icons.Filled("M8,5 L19,12 L8,19 Z", 18),
+        Content = Icons.Filled(Icons.Play, 18),
     };
     readonly TextBlock _listTitle = new() { FontSize = 22, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
     readonly TextBlock _listInfo = Small("", 0.6, TextAlignment.Left, double.NaN);
@@ -151,7 +151,7 @@ sealed partial class MainWindow : Window
     readonly TextBlock _timeHeading = Small("Time", 0.5, TextAlignment.Right);
     MediaKeys? _mediaKeys;
     readonly Button _miniButton = IconButton(
-        Icons.Lines("M3,5 H21 V19 H3 Z M12,12 H19 V17 H12 Z"), "Mini player (Ctrl+M)");
+        Icons.Lines(Icons.Mini), "Mini player (Ctrl+M)");
     MiniPlayer? _mini;
     bool _showingMuted = true;
     SongPopup? _popup;
