@@ -84,7 +84,7 @@ public sealed class Player : IDisposable
 
     /// <summary>Deck.Tag is the Entry itself: the queue can repeat a track (and a pin can land
     /// where the same track already is), so looking a deck up in the list finds the wrong one.</summary>
-    private MusicPlayer.Core.Audio.Deck? _lastCurrent;
+    private Deck? _lastCurrent;
 
     /// <summary>
     /// Set on the UI thread and cleared in the latest background task's finally block, so it is
@@ -116,7 +116,7 @@ public sealed class Player : IDisposable
     /// <summary>
     /// Assumes 44100 frames per second: 88200 frames reads as 2.0 seconds.
     /// </summary>
-    public double PositionSeconds => (Mix.Current?.Reader.PositionFrames ?? 0) / 44100.0;
+    public double PositionSeconds => (Mix.Current?.Reader.PositionFrames ?? 0) / (double)Output.SampleRate;
 
     /// <summary>
     /// The track's length: the analysis's measurement, else the scanner's.
@@ -129,7 +129,7 @@ public sealed class Player : IDisposable
             if (track is null) return 0;
             // When Analysis is null the division yields a null double, so ?? falls back to the
             // scanner's Seconds.
-            return track.Analysis?.LengthFrames / 44100.0 ?? track.Seconds;
+            return track.Analysis?.LengthFrames / (double)Output.SampleRate ?? track.Seconds;
         }
     }
 
@@ -538,5 +538,5 @@ public sealed class Player : IDisposable
     /// <summary>
     /// Truncates toward zero: 1.5 seconds gives 66150 frames.
     /// </summary>
-    private static long Frames(double seconds) => (long)(seconds * 44100.0);
+    private static long Frames(double seconds) => (long)(seconds * Output.SampleRate);
 }

@@ -52,7 +52,7 @@ public sealed record FadePlan(long OverlapStartA, long FadeFrames, long StopA, l
 
     public static FadePlan Make(TrackAnalysis a, TrackAnalysis b, FadeSettings s, bool sameAlbumInOrder)
     {
-        const int Hz = 44100;
+        const int Hz = Output.SampleRate;
         // With the default 8 s, want is 352800 frames.
         long want = (long)(s.FadeSeconds * Hz);
 

@@ -21,7 +21,7 @@ public static class TempoAnalyzer
     /// <summary>
     /// About 200.45 envelope values per second.
     /// </summary>
-    private const double EnvelopeRate = 44100.0 / Hop;
+    private const double EnvelopeRate = (double)Output.SampleRate / Hop;
     private const double MinBpm = 70, MaxBpm = 180;
 
     /// <summary>Estimate from a file path, sampling 40 s from about a third of the way in.</summary>
@@ -32,7 +32,7 @@ public static class TempoAnalyzer
             using var reader = new TrackReader(path);
             // Sampling starts at 35% of the known length, or 60 s in when the length is unknown;
             // if that seek fails, it starts from the beginning. Any exception gives null.
-            long start = lengthFrames > 0 ? (long)(lengthFrames * 0.35) : 44100 * 60L;
+            long start = lengthFrames > 0 ? (long)(lengthFrames * 0.35) : Output.SampleRate * 60L;
             if (start > 0 && !reader.Seek(start)) reader.Seek(0);
             return Estimate(reader.Read, 40);
         }
@@ -101,16 +101,16 @@ public static class TempoAnalyzer
     /// </summary>
     private static double[] Onsets(Func<Span<float>, int> read, double seconds)
     {
-        var lowpass = new OnePole(44100, 160);
-        var fullEnergy = new OnePole(44100, 25);
-        var fullSmooth = new OnePole(44100, 25);
-        var bassEnergy = new OnePole(44100, 25);
-        var bassSmooth = new OnePole(44100, 25);
+        var lowpass = new OnePole(Output.SampleRate, 160);
+        var fullEnergy = new OnePole(Output.SampleRate, 25);
+        var fullSmooth = new OnePole(Output.SampleRate, 25);
+        var bassEnergy = new OnePole(Output.SampleRate, 25);
+        var bassSmooth = new OnePole(Output.SampleRate, 25);
         var frame = new float[Hop * 2];
         var diffs = new List<double>();
         double prevFull = 0, prevBass = 0;
         // Reading stops early when a full hop cannot be filled; the partial hop is discarded.
-        long total = (long)(seconds * 44100);
+        long total = (long)(seconds * Output.SampleRate);
         for (long at = 0; at < total;)
         {
             int got = 0;

@@ -262,7 +262,7 @@ public static class LibraryScanner
         {
             t.Analysis = TrackAnalyzer.Analyze(t.Path);
             // Replaces the tag estimate with the analysed length: 441,000 frames give 10 seconds.
-            t.Seconds = t.Analysis.LengthFrames / 44100.0;
+            t.Seconds = t.Analysis.LengthFrames / (double)Output.SampleRate;
             store.Save(t);
             return true;
         }

@@ -335,7 +335,7 @@ public static partial class Duplicates
 
     private static double Kbps(Track t)
     {
-        double sec = t.Analysis is not null ? t.Analysis.LengthFrames / 44100.0 : t.Seconds;
+        double sec = TrackLength(t);
         // Size in bytes times 8, divided by seconds and 1000, gives kilobits per second. For
         // example, 8,000,000 bytes over 200 s gives 320. Lengths of a second or less give 0.
         return sec > 1 ? FileOps.Size(t.Path) * 8.0 / sec / 1000.0 : 0;
@@ -421,7 +421,7 @@ public static partial class Duplicates
     private static partial Regex Spaces();
 
     // Length in seconds: from the analysis when there is one, otherwise from the track's own length.
-    internal static double TrackLength(Track t) => t.Analysis is not null ? t.Analysis.LengthFrames / 44100.0 : t.Seconds;
+    internal static double TrackLength(Track t) => t.Analysis is not null ? t.Analysis.LengthFrames / (double)Output.SampleRate : t.Seconds;
 
     /// <summary>
     /// Cluster tracks whose lengths all agree, without drifting: a chain of values that are each close to the next

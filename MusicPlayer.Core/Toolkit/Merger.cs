@@ -198,9 +198,9 @@ public static class Merger
         // The frame count is divided by 44100, so 10,584,000 frames gives 240 s. Keeping the
         // analysis on the track means a destination file compared inside FirstOrDefault is
         // analysed once, not once per incoming track.
-        if (t.Analysis != null) return t.Analysis.LengthFrames / 44100d;
+        if (t.Analysis != null) return t.Analysis.LengthFrames / (double)Audio.Output.SampleRate;
         // Any failure to analyse falls back to the scanned Seconds.
-        try { t.Analysis = Audio.TrackAnalyzer.Analyze(t.Path); return t.Analysis.LengthFrames / 44100d; }
+        try { t.Analysis = Audio.TrackAnalyzer.Analyze(t.Path); return t.Analysis.LengthFrames / (double)Audio.Output.SampleRate; }
         catch { return t.Seconds; } // the length from the last scan
     }
 }
