@@ -185,11 +185,10 @@ sealed partial class MainWindow : Window
     {
         foreach (var p in _store.Playlists().OfType<CustomPlaylist>())
         {
-            var target = p;
-            parent.Items.Add(Item(target.Name, () =>
+            parent.Items.Add(Item(p.Name, () =>
             {
-                _store.AddToPlaylist(target.Id, ids);
-                Done("Added " + Count(ids.Count, "track") + " to " + target.Name);
+                _store.AddToPlaylist(p.Id, ids);
+                Done("Added " + Count(ids.Count, "track") + " to " + p.Name);
             }));
         }
         parent.Items.Add(Item("New playlist…", async () => await NewPlaylist(ids)));

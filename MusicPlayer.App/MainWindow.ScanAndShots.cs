@@ -425,8 +425,7 @@ internal sealed partial class MainWindow : Window
         await Task.Delay(1000);
         // Demo takes the capture as a delegate, so the tools window saves its own screenshots; its
         // report lines go to tools-report.txt.
-        var report = await tools.Demo(_shotsFolder!, _toolsMergeSource,
-            (w, f) => Capture(w, f));
+        var report = await tools.Demo(_shotsFolder!, _toolsMergeSource, Capture);
         File.WriteAllLines(Path.Combine(_shotsFolder!, "tools-report.txt"), report);
         tools.Close();
         Close();
