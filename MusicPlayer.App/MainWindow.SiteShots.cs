@@ -52,7 +52,7 @@ partial class MainWindow
         await Task.Delay(500);
         // This flattened snapshot is taken once, so playlists created later in this method are not
         // in it; the party playlist step flattens the tree again for that reason.
-        var flat = Flatten(((ItemsControl)_tree).ItemsSource!.Cast<SideNode>()).ToList();
+        var flat = Flatten(_tree.ItemsSource!.Cast<SideNode>()).ToList();
 
         // Matches on the exact name and returns the first node found, or null, so each step that
         // uses it is skipped when its node is missing.
@@ -227,8 +227,8 @@ partial class MainWindow
                 var dialog = NamePrompt.Ask(this, "Comment: " + target.Title, target.Comment,
                     "Your note on this track (only in Semplice's library, not written into the file). It goes into the track list when you export a playlist.", multiline: true);
                 await Task.Delay(1000);
-                if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime shell1 &&
-                    shell1.Windows.LastOrDefault(w => w.Title?.StartsWith("Comment:") == true) is { } dialogWindow)
+                if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime &&
+                    lifetime.Windows.LastOrDefault(w => w.Title?.StartsWith("Comment:") == true) is { } dialogWindow)
                 {
                     Capture(dialogWindow, Path.Combine(folder, "15-comment.png"));
                     dialogWindow.Close();
@@ -257,19 +257,19 @@ partial class MainWindow
         await Task.Delay(500);
         // Flattens the tree again because the earlier snapshot was taken before this playlist
         // existed.
-        var partyNode = Flatten(((ItemsControl)_tree).ItemsSource!.Cast<SideNode>()).FirstOrDefault(n => n.Playlist?.Id == party.Id);
+        var partyNode = Flatten(_tree.ItemsSource!.Cast<SideNode>()).FirstOrDefault(n => n.Playlist?.Id == party.Id);
         if (partyNode != null)
         {
             await SelectNode(partyNode);
             var menu = PlaylistMenu(partyNode.Playlist);
             // Looks for the realized tree item whose data is the party node; when none is found,
             // the tree itself is the anchor.
-            var docs = _tree.GetVisualDescendants().OfType<TreeViewItem>().FirstOrDefault(i => Equals(i.DataContext, partyNode));
-            menu.Open((Control?)docs ?? _tree);
+            var partyItem = _tree.GetVisualDescendants().OfType<TreeViewItem>().FirstOrDefault(i => Equals(i.DataContext, partyNode));
+            menu.Open((Control?)partyItem ?? _tree);
             await Task.Delay(900);
             // The menu is a popup of its own: render it and paste it onto
             // a shot of the window around it.
-            var anchor = ((Visual?)docs ?? _tree).TranslatePoint(new Point(60, (docs?.Bounds.Height ?? 0) - 4), this) ?? new Point(60, 200);
+            var anchor = ((Visual?)partyItem ?? _tree).TranslatePoint(new Point(60, (partyItem?.Bounds.Height ?? 0) - 4), this) ?? new Point(60, 200);
             // The anchor sits 60 px in and 4 px above the bottom of the item, in window
             // coordinates, and falls back to (60, 200) when the point can't be translated. The
             // bitmaps use the window bounds truncated to whole pixels.
