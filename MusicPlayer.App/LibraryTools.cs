@@ -505,8 +505,8 @@ internal sealed class LibraryTools : Window
     static string DedupSummary(Plan plan) => DedupSummary(plan, selectedOnly: true);
 
     /// <summary>
-    /// Counts as folders the groups holding at least one TrashFolder operation, and as tracks every
-    /// single Trash operation. Bytes come from each group's total. For example: "Remove 1 whole
+    /// Counts as folders the groups holding at least one RecycleFolder operation, and as tracks every
+    /// single Recycle operation. Bytes come from each group's total. For example: "Remove 1 whole
     /// folder and 3 single tracks (120 MB) to the Recycle Bin".
     /// </summary>
     static string DedupSummary(Plan plan, bool selectedOnly)

@@ -442,7 +442,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>Repaints the shuffle / repeat buttons to match the settings.</summary>
     private void UpdateToggles()
     {
-        // Any order other than InOrder counts as shuffled for the tint. The button's content is
+        // Any order other than Album counts as shuffled for the tint. The button's content is
         // rebuilt on every call.
         var shuffled = _settings.Order != PlayOrder.Album;
         Tint(_shuffle, shuffled);

@@ -260,7 +260,7 @@ internal sealed partial class MainWindow
 
     private void SetListOrder(Playlist p, ListOrder o)
     {
-        // A new seed is drawn whenever Shuffle is picked, even when it is already the current
+        // A new seed is drawn whenever Mixed is picked, even when it is already the current
         // order, which is what "mix again" offers.
         if (o == ListOrder.Mixed)
             _mixSeed = Random.Shared.Next();

@@ -56,8 +56,8 @@ sealed partial class MainWindow : Window
     readonly TextBlock _barArtist = new()
     { Opacity = 0.6, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
     /// <summary>
-    /// Its range is 0 to 1, so its value is a fraction of the track rather than a time; for
-    /// example, 0.5 means halfway.
+    /// Its range starts at 0 to 1; OnTick then sets the maximum to the track's length, so its value
+    /// is the position in seconds that Seek receives.
     /// </summary>
     readonly Slider _position = new() { Minimum = 0, Maximum = 1, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0) };
     readonly TextBlock _elapsed = Small("", 0.6, TextAlignment.Right, 44);

@@ -9,7 +9,7 @@ namespace MusicPlayer.Core.Audio;
 
 /// <summary>
 /// One piece of audio: a decoder plus where it stops. <see cref="Tag"/> is
-/// opaque to the audio layer and is what PlaybackController maps back to a
+/// opaque to the audio layer and is what Player maps back to a
 /// track and a time span. The fade is a single equal-power ramp between fixed
 /// gains — no feature value ever chooses or modifies it.
 /// </summary>
