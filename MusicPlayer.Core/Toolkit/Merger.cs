@@ -195,12 +195,12 @@ public static class Merger
     /// </summary>
     static double Length(Track t)
     {
-        // The frame count is divided by 44100, so 10,584,000 frames gives 240 s. Keeping the
+        // TrackLength divides the frame count by 44100, so 10,584,000 frames gives 240 s. Keeping the
         // analysis on the track means a destination file compared inside FirstOrDefault is
         // analysed once, not once per incoming track.
-        if (t.Analysis != null) return t.Analysis.LengthFrames / (double)Audio.Output.SampleRate;
+        if (t.Analysis != null) return Duplicates.TrackLength(t);
         // Any failure to analyse falls back to the scanned Seconds.
-        try { t.Analysis = Audio.TrackAnalyzer.Analyze(t.Path); return t.Analysis.LengthFrames / (double)Audio.Output.SampleRate; }
+        try { t.Analysis = Audio.TrackAnalyzer.Analyze(t.Path); return Duplicates.TrackLength(t); }
         catch { return t.Seconds; } // the length from the last scan
     }
 }
