@@ -1,6 +1,6 @@
 /*
- * Handles the main window's load, media key and close events, and builds album summaries for
- * display. On first load it reports any audio output error. If a shots folder is set, it renders
+ * Handles the main window's open, media key and close events, and builds album summaries for
+ * display. On first open it reports any audio output error. If a shots folder is set, it renders
  * one screenshot set chosen by flags and stops. Otherwise it starts a background scan, checks for
  * updates after a delay and then every six hours. Closing cancels background work, saves settings
  * and disposes the player and store.
@@ -25,9 +25,9 @@ using Track = MusicPlayer.Core.Library.Track;
 
 internal sealed partial class MainWindow : Window
 {
-    private async void Window_Loaded(object? sender, EventArgs e)
+    private async void Window_Opened(object? sender, EventArgs e)
     {
-        // The flag keeps startup to a single run even if Loaded is raised again.
+        // The flag keeps startup to a single run even if Opened is raised again.
         if (_started)
         {
             return;

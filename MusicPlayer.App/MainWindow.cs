@@ -229,36 +229,11 @@ sealed partial class MainWindow : Window
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
         timer.Tick += (_, _) => OnTick();
         timer.Start();
-        Opened += async (_, _) =>
-        {
-            // The _started flag lets this body run only once, even if Opened is raised again.
-            if (_started)
-                return;
-            _started = true;
-            // An audio output problem found at startup is shown once the window is visible.
-            if (_player.OutputError is { } audioProblem)
-                Say(audioProblem, error: true);
-            // Tools screenshots take precedence. Any other shots folder picks site or regular
-            // screenshots, and none of these paths scans the library or checks for updates.
-            if (_shotsFolder != null && _toolsShots)
-                await ToolsShots();
-            else if (_shotsFolder != null)
-                await (_siteShots ? SiteShots() : Shots());
-            else
-            {
-                StartBackgroundScan();
-                // Update checks begin 15 seconds after opening and then repeat every 6 hours.
-                await Task.Delay(TimeSpan.FromSeconds(15));
-                await CheckForUpdate();
-                var scheduled = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
-                scheduled.Tick += async (_, _) => await CheckForUpdate();
-                scheduled.Start();
-            }
-        };
+        Opened += Window_Opened;
         // Media keys are only registered on Windows outside screenshot mode.
         if (OperatingSystem.IsWindows() && _shotsFolder == null)
         {
-            _mediaKeys = new MediaKeys(key => Dispatcher.UIThread.Post(() => OnMediaKey(key)));
+            _mediaKeys = new MediaKeys(MediaKeyPressed);
             // Keys that could not be registered are logged rather than treated as an error, and
             // the window still opens.
             var missed = Enum.GetValues<MediaKey>().Except(_mediaKeys.Registered).ToList();
@@ -267,16 +242,7 @@ sealed partial class MainWindow : Window
         }
         // The player is disposed before the store it was built with, so the store is still open
         // while the player shuts down.
-        Closing += (_, _) =>
-        {
-            if (OperatingSystem.IsWindows())
-                _mediaKeys?.Dispose();
-            _popup?.Close();
-            _background.Cancel();
-            _settings.Save();
-            _player.Dispose();
-            _store.Dispose();
-        };
+        Closing += Window_Closing;
     }
 
     /// <summary>Every static part, once.</summary>
