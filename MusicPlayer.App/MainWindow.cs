@@ -210,9 +210,9 @@ sealed partial class MainWindow : Window
         _player.SetOrder(_settings.Order);
         // QueueChanged and Problem are handled through Dispatcher.UIThread.Post, so their UI work
         // is queued to run on the UI thread later rather than inside the event.
-        _player.QueueChanged += () => Dispatcher.UIThread.Post(RefreshUpNext);
+        _player.QueueChanged += RefreshUpNextLater;
         _player.TrackChanged += OnTrackChanged;
-        _player.Problem += error => Dispatcher.UIThread.Post(() => Say(error, error: true));
+        _player.Problem += WarnLater;
         // save: false applies the stored theme without writing the settings again.
         SetTheme(_settings.Theme, save: false);
         // Readonly fields can only be assigned in the constructor, and this happens before
@@ -227,7 +227,7 @@ sealed partial class MainWindow : Window
         OnTrackChanged();
         // Ticks about five times a second. It is a local variable and is never stopped.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
-        timer.Tick += (_, _) => OnTick();
+        timer.Tick += OnTimerTick;
         timer.Start();
         Opened += Window_Opened;
         // Media keys are only registered on Windows outside screenshot mode.
