@@ -109,14 +109,9 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private void WireUp()
     {
-        _play.Click += (_, _) =>
-        {
-            // With nothing playing and nothing queued, Play is called with -1. Otherwise the
-            // button toggles pause. PlayPauseOrStart and the media-key play button use the same
-            // test.
-            if (_player.NowPlaying == null && !_player.HasQueue) Play(-1);
-            else _player.PlayPause();
-        };
+        // With nothing playing and nothing queued, Play is called with -1. Otherwise the button
+        // toggles pause, as the small player's and the media-key play buttons do.
+        _play.Click += (_, _) => PlayPauseOrStart();
         _next.Click += (_, _) => _player.Next();
         _prev.Click += (_, _) => _player.Previous();
 
@@ -366,8 +361,7 @@ internal sealed partial class MainWindow : Window
         switch (key)
         {
             case MediaKey.PlayPause:
-                if (_player.NowPlaying == null && !_player.HasQueue) Play(-1);
-                else _player.PlayPause();
+                PlayPauseOrStart();
                 break;
             case MediaKey.Next:
                 _player.Next();
